@@ -23,9 +23,18 @@ public static class HighLogic
     public static void LoadScene(GameScenes scene)
     {
         AddonLoader.EndScene();
+        EngineLoop.UnloadScene();
+        FlightGlobals.VesselsLoaded.Clear();
+        FlightGlobals.ActiveVessel = null;
         LoadedScene = scene;
         if (scene == GameScenes.EDITOR) new GameObject("EditorLogic").AddComponent<EditorLogic>();
-        if (scene == GameScenes.FLIGHT) new GameObject("ApplicationLauncher").AddComponent<KSP.UI.Screens.ApplicationLauncher>();
+        if (scene == GameScenes.FLIGHT)
+        {
+            new GameObject("ApplicationLauncher").AddComponent<KSP.UI.Screens.ApplicationLauncher>();
+            GameObject cam = new GameObject("FlightCamera");
+            cam.AddComponent<Camera>();
+            CameraManager.Instance = cam.AddComponent<CameraManager>();
+        }
         AddonLoader.StartAddons(scene == GameScenes.MAINMENU ? KSPAddon.Startup.MainMenu
             : scene == GameScenes.EDITOR ? KSPAddon.Startup.EditorAny
             : scene == GameScenes.FLIGHT ? KSPAddon.Startup.Flight : KSPAddon.Startup.Instantly);
@@ -42,6 +51,7 @@ public static class AddonLoader
 {
     static readonly HashSet<Type> started = new HashSet<Type>();
     static readonly List<GameObject> scene = new List<GameObject>();
+    internal static void Reset() { started.Clear(); scene.Clear(); }
     public static void StartAddons(KSPAddon.Startup startup)
     {
         foreach (AssemblyLoader.LoadedAssembly a in AssemblyLoader.loadedAssemblies)
@@ -73,6 +83,7 @@ public class EventVoid
 {
     public delegate void OnEvent();
     readonly List<OnEvent> handlers = new List<OnEvent>();
+    internal void Clear() { handlers.Clear(); }
     public void Add(OnEvent e) { handlers.Add(e); }
     public void Remove(OnEvent e) { handlers.Remove(e); }
     public void Fire() { foreach (OnEvent e in handlers.ToArray()) e(); }
@@ -81,6 +92,7 @@ public class EventData<T>
 {
     public delegate void OnEvent(T data);
     readonly List<OnEvent> handlers = new List<OnEvent>();
+    internal void Clear() { handlers.Clear(); }
     public void Add(OnEvent e) { handlers.Add(e); }
     public void Remove(OnEvent e) { handlers.Remove(e); }
     public void Fire(T data) { foreach (OnEvent e in handlers.ToArray()) e(data); }
@@ -89,6 +101,7 @@ public class EventData<T1, T2>
 {
     public delegate void OnEvent(T1 a, T2 b);
     readonly List<OnEvent> handlers = new List<OnEvent>();
+    internal void Clear() { handlers.Clear(); }
     public void Add(OnEvent e) { handlers.Add(e); }
     public void Remove(OnEvent e) { handlers.Remove(e); }
     public void Fire(T1 a, T2 b) { foreach (OnEvent e in handlers.ToArray()) e(a, b); }
@@ -257,4 +270,41 @@ public static class TimingManager
     }
     public static void UpdateRemove(TimingStage stage, Callback c) { List<Callback> l; if (stages.TryGetValue(stage, out l)) l.Remove(c); }
     static void Run() { foreach (var s in stages.ToArray()) foreach (Callback c in s.Value.ToArray()) c(); }
+    internal static void Reset() { stages.Clear(); }
+}
+
+// The stand-in's own: a fresh game for the next run in the same process (the tests'), as a new launch is.
+public static class StandIn
+{
+    public static void Reset()
+    {
+        EngineLoop.Reset();
+        HighLogic.LoadedScene = GameScenes.LOADING;
+        AddonLoader.Reset();
+        foreach (var f in typeof(GameEvents).GetFields()) f.FieldType.GetMethod("Clear", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(f.GetValue(null), null);
+        EditorLogic.fetch = null;
+        EditorLogic.SelectedPart = EditorLogic.RootPart = null;
+        ScreenMessages.Posted.Clear();
+        InputLockManager.lockStack.Clear();
+        Versioning.version_major = 1; Versioning.version_minor = 12; Versioning.Revision = 5;
+        CameraManager.Instance = null;
+        FXCamera.Instance = null;
+        Mouse.HoveredPart = null;
+        TimingManager.Reset();
+        FlightGlobals.ActiveVessel = null;
+        FlightGlobals.currentMainBody = null;
+        FlightGlobals.VesselsLoaded.Clear();
+        Planetarium.fetch = null;
+        Planetarium.SetUniversalTime(0);
+        TimeWarp.Set(1f, TimeWarp.Modes.HIGH);
+        FlightInputHandler.state.CopyFrom(new FlightCtrlState());
+        PartLoader.LoadedPartsList.Clear();
+        GameDatabase.Instance = null;
+        AssemblyLoader.loadedAssemblies.Clear();
+        PartResourceLibrary.densities.Clear();
+        Part.EffectsPlayed.Clear();
+        PopupDialog.Open.Clear();
+        KSP.UI.Screens.ApplicationLauncher.Ready = false;
+        LoadingScreen.Instance = null;
+    }
 }

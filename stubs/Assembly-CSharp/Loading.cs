@@ -20,7 +20,7 @@ public class GameDatabase
     public List<UrlDir.UrlFile> databaseModelFiles = new List<UrlDir.UrlFile>();
     readonly List<ConfigNode> configs = new List<ConfigNode>();
     readonly Dictionary<string, GameObject> models = new Dictionary<string, GameObject>();
-    internal int version;
+    internal static int version;
     static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
     public ConfigNode[] GetConfigNodes(string typeName) { return configs.Where(n => n.name == typeName).ToArray(); }
@@ -50,6 +50,7 @@ public class GameDatabase
             string url = n.GetValue("url");
             GameObject root = new GameObject(url.Split('/').Last());
             root.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(root);
             foreach (ConfigNode t in n.GetNodes("TRANSFORM")) Build(t, root.transform);
             models[url] = root;
             databaseModelFiles.Add(new UrlDir.UrlFile { url = url });
@@ -121,7 +122,7 @@ public class LoadingScreen : MonoBehaviour
 {
     public static LoadingScreen Instance;
     public List<LoadingSystem> loaders = new List<LoadingSystem>();
-    void Awake() { Instance = this; loaders.Add(gameObject.AddComponent<PartLoader>()); }
+    void Awake() { Instance = this; DontDestroyOnLoad(gameObject); loaders.Add(gameObject.AddComponent<PartLoader>()); }
     // Runs the loading steps in order; each finishes before the next starts.
     public void Run()
     {
@@ -156,6 +157,7 @@ public class PartLoader : LoadingSystem
             AvailablePart info = new AvailablePart { name = cfg.GetValue("name").Replace('_', '.'), title = cfg.GetValue("title") ?? cfg.GetValue("name"), cost = Num(cfg, "cost", 0f), partConfig = cfg };
             GameObject g = new GameObject(info.name);
             g.SetActive(false);
+            DontDestroyOnLoad(g);
             Part p = g.AddComponent<Part>();
             p.partInfo = info;
             info.partPrefab = p;
@@ -201,6 +203,7 @@ public class PartLoader : LoadingSystem
             }
             info.iconPrefab = UnityEngine.Object.Instantiate(model.gameObject);
             info.iconPrefab.SetActive(false);
+            DontDestroyOnLoad(info.iconPrefab);
             LoadedPartsList.Add(info);
         }
     }
@@ -308,8 +311,8 @@ namespace KSP.Localization
             get
             {
                 GameDatabase db = GameDatabase.Instance;
-                if (db == null || db.version == version) return tags;
-                version = db.version;
+                if (db == null || GameDatabase.version == version) return tags;
+                version = GameDatabase.version;
                 tags = new Dictionary<string, string>();
                 foreach (ConfigNode n in db.GetConfigNodes("Localization"))
                 {

@@ -67,7 +67,6 @@ public class PartModule : MonoBehaviour
         PartModule m = (PartModule)Activator.CreateInstance(GetType());
         foreach (var f in GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
             if (!f.IsInitOnly && !f.IsNotSerialized) f.SetValue(m, f.GetValue(this));
-        m.name = name;
         return m;
     }
 }

@@ -176,6 +176,7 @@ public class CelestialBody : MonoBehaviour
         foreach (ConfigNode n in node.GetNodes("BIOME"))
             b.biomes.Add(new KeyValuePair<string, double[]>(n.GetValue("name"), n.GetValue("latitude").Split(',').Select(s => double.Parse(s, c)).ToArray()));
         g.layer = 15;
+        DontDestroyOnLoad(g);
         g.AddComponent<SphereCollider>().radius = (float)b.Radius;
         return b;
     }

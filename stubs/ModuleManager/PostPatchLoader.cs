@@ -16,7 +16,9 @@ namespace ModuleManager
 
         public static void Run(IEnumerable<Assembly> loaded)
         {
-            foreach (ModuleManagerPostPatchCallback c in callbacks.ToArray()) c();
+            ModuleManagerPostPatchCallback[] now = callbacks.ToArray();
+            callbacks.Clear();
+            foreach (ModuleManagerPostPatchCallback c in now) c();
             foreach (Assembly a in loaded)
                 foreach (Type t in a.GetTypes())
                 {

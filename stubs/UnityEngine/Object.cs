@@ -38,7 +38,11 @@ namespace UnityEngine
         }
         internal virtual void Kill() { destroyed = true; }
 
-        public static void DontDestroyOnLoad(Object o) { }
+        public static void DontDestroyOnLoad(Object o)
+        {
+            GameObject g = o as GameObject ?? (o is Component ? ((Component)o).gameObject : null);
+            if (g != null) g.transform.root.gameObject.persistent = true;
+        }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)original.Copy(null); }
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
@@ -55,6 +59,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
+        internal bool persistent;
         public int layer;
         public string tag = "Untagged";
         // Every root game object, so that GameObject.Find and the engine loop can walk the scene.
@@ -139,11 +144,12 @@ namespace UnityEngine
         internal override void Kill()
         {
             if (destroyed) return;
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.Kill();
-            foreach (Component c in components.ToArray()) c.Kill();
-            if (transform.parent != null) transform.parent.children.Remove(transform);
+            Transform t = transform;
+            foreach (Transform child in t.children.ToArray()) child.gameObject.Kill();
+            foreach (Component c in components.Skip(1).ToArray()) c.Kill();
+            if (t.parent != null) t.parent.children.Remove(t);
             roots.Remove(this);
-            destroyed = true;
+            t.destroyed = destroyed = true;
         }
 
         // A deep copy of the hierarchy, with component fields that point inside it remapped.

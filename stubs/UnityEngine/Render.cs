@@ -161,6 +161,7 @@ namespace UnityEngine
     {
         public int cullingMask = -1;
         public static event Action<Camera> onPreCull, onPostRender;
+        internal static void Reset() { onPreCull = onPostRender = null; }
         // A ray from the camera through a screen point, with a plain 60 degree field of view.
         public Ray ScreenPointToRay(Vector3 p)
         {
