@@ -201,8 +201,10 @@ public class PartLoader : LoadingSystem
                 string text = m.GetInfo();
                 if (!string.IsNullOrEmpty(text)) info.moduleInfos.Add(new AvailablePart.ModuleInfo { moduleName = m.moduleName, moduleDisplayName = m.GetModuleDisplayName(), info = text });
             }
+            // The icon is a copy of the model without its colliders.
             info.iconPrefab = UnityEngine.Object.Instantiate(model.gameObject);
-            info.iconPrefab.SetActive(false);
+            foreach (Collider c in info.iconPrefab.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(c);
+            info.iconPrefab.SetActive(true);
             DontDestroyOnLoad(info.iconPrefab);
             LoadedPartsList.Add(info);
         }
