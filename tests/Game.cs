@@ -22,13 +22,29 @@ scaleHeight = 11100
 temperature = 210
 molarMass = 0.04334
 }
+BODY {
+name = Sun
+radius = 261600000
+}
 ";
 
     public static void Start(string scenario)
     {
         StandIn.Reset();
+        Relaunch();
         Output = new StringWriter();
         Host.Start(Folder, ConfigNode.Parse("SCENARIO {" + scenario + "}").GetNode("SCENARIO"), Output);
+    }
+
+    // The plug-in's own static state as a new launch of the game has it.
+    static System.Collections.Generic.List<System.Tuple<System.Reflection.FieldInfo, object>> launch;
+    static void Relaunch()
+    {
+        if (launch == null)
+            launch = new[] { "MSLCuriosity", "MSLSkyCrane", "MSLAeroshell" }.SelectMany(a => System.Reflection.Assembly.Load(a).GetTypes())
+                .Where(t => !t.ContainsGenericParameters).SelectMany(t => t.GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                .Where(f => !f.IsInitOnly && !f.IsLiteral).Select(f => Tuple.Create(f, f.GetValue(null))).ToList();
+        foreach (var f in launch) f.Item1.SetValue(null, f.Item2);
     }
 
     public static void Input(string at) { Host.Apply(ConfigNode.Parse("AT {" + at + "}").GetNode("AT")); }

@@ -174,7 +174,8 @@ public class Part : MonoBehaviour
     // Every effect the part was asked to play, newest last: "name power".
     public static readonly List<string> EffectsPlayed = new List<string>();
 
-    public Rigidbody Rigidbody { get { return rb; } }
+    // A part without physics rides on its parent's body.
+    public Rigidbody Rigidbody { get { return rb != null || parent == null ? rb : parent.Rigidbody; } }
     public PartModuleList Modules { get { PartModuleList l = new PartModuleList(); l.AddRange(GetComponents<PartModule>()); return l; } }
     public bool ShieldedFromAirstream { get { return shields.Count > 0; } }
     public void AddShield(IAirstreamShield s) { if (!shields.Contains(s)) shields.Add(s); }
@@ -229,6 +230,8 @@ public class Part : MonoBehaviour
         foreach (AttachNode n in attachNodes.Concat(new[] { srfAttachNode }).Where(n => n != null && n.attachedPart == parent)) { n.attachedPart = null; n.attachedPartId = 0; }
         parent.children.Remove(this);
         parent = null;
+        FixedJoint joint = GetComponent<FixedJoint>();
+        if (joint != null) DestroyImmediate(joint);
         Vessel old = vessel;
         Vessel.Split(old, this);
     }

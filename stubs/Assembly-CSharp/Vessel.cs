@@ -117,11 +117,11 @@ public class Vessel : MonoBehaviour
         {
             p.vessel = this;
             parts.Add(p);
-            if (p.rb == null && HighLogic.LoadedSceneIsFlight)
-            {
-                p.rb = p.gameObject.AddComponent<Rigidbody>();
-                p.rb.mass = Math.Max(0.001f, p.mass + (float)p.GetResourceMass());
-            }
+            // Each part with physics has its body, held to its parent's as the game's part joints hold it.
+            if (p.rb != null || !HighLogic.LoadedSceneIsFlight || p.physicalSignificance == Part.PhysicalSignificance.NONE) continue;
+            p.rb = p.gameObject.AddComponent<Rigidbody>();
+            p.rb.mass = Math.Max(0.001f, p.mass + (float)p.GetResourceMass());
+            if (p.parent != null && p.parent.Rigidbody != null) p.gameObject.AddComponent<FixedJoint>().connectedBody = p.parent.Rigidbody;
         }
     }
 

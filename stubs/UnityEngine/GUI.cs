@@ -102,9 +102,12 @@ namespace UnityEngine
             row = null;
             y += 20f;
         }
+        // A scripted click names the control's text, or its start.
         internal static bool Clicked(string text)
         {
-            int i = clicks.IndexOf((text ?? "").Trim());
+            text = (text ?? "").Trim();
+            int i = clicks.IndexOf(text);
+            if (i < 0) i = clicks.FindIndex(c => text.StartsWith(c, StringComparison.Ordinal));
             if (i < 0) return false;
             clicks.RemoveAt(i);
             focused = "";

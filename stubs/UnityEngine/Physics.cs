@@ -25,7 +25,7 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode;
         public int solverIterations = 6, solverVelocityIterations = 1;
         public float maxAngularVelocity = 7f;
-        Vector3 force, torque;
+        Vector3 force, torque, spin;
 
         internal override void Added() { all.Add(this); }
         internal override void Kill() { all.Remove(this); base.Kill(); }
@@ -52,30 +52,67 @@ namespace UnityEngine
         }
         public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
         {
-            Vector3 local = Quaternion.Inverse(rotation * inertiaTensorRotation) * t;
-            Vector3 a = rotation * inertiaTensorRotation * new Vector3(local.x / inertiaTensor.x, local.y / inertiaTensor.y, local.z / inertiaTensor.z);
             switch (mode)
             {
-                case ForceMode.Force: torque += a; break;
-                case ForceMode.Acceleration: torque += t; break;
-                case ForceMode.Impulse: angularVelocity += a; break;
+                case ForceMode.Force: torque += t; break;
+                case ForceMode.Acceleration: spin += t; break;
+                case ForceMode.Impulse: angularVelocity += InverseInertia(t); break;
                 default: angularVelocity += t; break;
             }
         }
+        Vector3 InverseInertia(Vector3 t)
+        {
+            Quaternion frame = rotation * inertiaTensorRotation;
+            Vector3 local = Quaternion.Inverse(frame) * t;
+            return frame * new Vector3(local.x / inertiaTensor.x, local.y / inertiaTensor.y, local.z / inertiaTensor.z);
+        }
 
+        // Bodies held together by fixed joints move as one rigid body; each other body moves on its own.
         internal static void Step(float dt)
         {
-            foreach (Rigidbody rb in all.ToArray())
+            Dictionary<Rigidbody, Rigidbody> root = new Dictionary<Rigidbody, Rigidbody>();
+            Func<Rigidbody, Rigidbody> find = null;
+            find = b => { Rigidbody r; return root.TryGetValue(b, out r) && r != b ? (root[b] = find(r)) : b; };
+            foreach (Rigidbody rb in all) root[rb] = rb;
+            foreach (FixedJoint j in FixedJoint.all)
             {
-                if (!rb || rb.isKinematic || !rb.gameObject.activeInHierarchy) continue;
-                rb.velocity += rb.force / rb.mass * dt;
-                rb.angularVelocity += rb.torque * dt;
-                rb.force = rb.torque = Vector3.zero;
-                rb.position += rb.velocity * dt;
-                float w = rb.angularVelocity.magnitude;
-                if (w > 0f) rb.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, rb.angularVelocity / w) * rb.rotation;
+                Rigidbody own = j.GetComponent<Rigidbody>();
+                if (own != null && j.connectedBody != null && root.ContainsKey(j.connectedBody)) root[find(own)] = find(j.connectedBody);
+            }
+            foreach (var group in all.Where(rb => rb && !rb.isKinematic && rb.gameObject.activeInHierarchy).GroupBy(find))
+            {
+                List<Rigidbody> g = group.OrderBy(rb => Depth(rb.transform)).ToList();
+                float m = g.Sum(rb => rb.mass);
+                Vector3 c = Vector3.zero, v = Vector3.zero, w = Vector3.zero, f = Vector3.zero, t = Vector3.zero, a = Vector3.zero;
+                foreach (Rigidbody rb in g) { c += rb.worldCenterOfMass * rb.mass; v += rb.velocity * rb.mass; w += rb.angularVelocity * rb.mass; a += rb.spin * rb.mass; }
+                c /= m; v /= m; w /= m; a /= m;
+                float inertia = 0f;
+                foreach (Rigidbody rb in g)
+                {
+                    Vector3 r = rb.worldCenterOfMass - c;
+                    f += rb.force;
+                    t += rb.torque + Vector3.Cross(r, rb.force);
+                    inertia += rb.mass * (r.sqrMagnitude + 1f);
+                }
+                v += f / m * dt;
+                w += (g.Count == 1 ? g[0].InverseInertia(t) : t / inertia) * dt + a * dt;
+                float turn = w.magnitude * dt * Mathf.Rad2Deg;
+                Quaternion q = turn > 0f ? Quaternion.AngleAxis(turn, w.normalized) : Quaternion.identity;
+                Vector3 c2 = c + v * dt;
+                List<Vector3> pos = g.Select(rb => rb.position).ToList();
+                List<Quaternion> rot = g.Select(rb => rb.rotation).ToList();
+                for (int i = 0; i < g.Count; i++)
+                {
+                    Rigidbody rb = g[i];
+                    rb.position = c2 + q * (pos[i] - c);
+                    rb.rotation = q * rot[i];
+                    rb.velocity = v + Vector3.Cross(w, rb.worldCenterOfMass - c2);
+                    rb.angularVelocity = w;
+                    rb.force = rb.torque = rb.spin = Vector3.zero;
+                }
             }
         }
+        static int Depth(Transform t) { int d = 0; for (; t.parent != null; t = t.parent) d++; return d; }
     }
 
     public struct JointLimits { public float min, max, bounciness; }
@@ -105,6 +142,13 @@ namespace UnityEngine
         }
         internal Quaternion Rest { get { return rest; } }
         public virtual Vector3 currentForce { get { return Vector3.zero; } }
+    }
+
+    public class FixedJoint : Joint
+    {
+        internal static readonly List<FixedJoint> all = new List<FixedJoint>();
+        internal override void Added() { all.Add(this); }
+        internal override void Kill() { all.Remove(this); base.Kill(); }
     }
 
     public class HingeJoint : Joint
