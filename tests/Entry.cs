@@ -134,8 +134,9 @@ public class Entry
         Assert.NotNull(flash.GetComponent<Light>());
         Assert.All(new[] { "MSL mortar flame", "MSL mortar smoke" }, n => Assert.True(GameObject.Find(n).GetComponent<ParticleSystem>().isPlaying));
         Game.Seconds(0.1f);
-        // The recoil: the vessel's mass times 0.743 m/s, pushed on the part's body over 0.04 s, against the eject axis (down).
-        Assert.Equal((float)Ship.totalMass * 0.743f / chute.Rigidbody.mass, chute.Rigidbody.velocity.y - v0.y, 2);
+        // The recoil: the vessel's mass times 0.743 m/s, pushed on the part's body over 0.04 s, against the eject axis (down),
+        // so the vessel, held together, gains 0.743 m/s.
+        Assert.Equal(0.743f, chute.Rigidbody.velocity.y - v0.y, 2);
         Transform lid = GameObject.Find("MSL PCC lid (ejected)").transform;
         Assert.True(Vector3.Distance(lid.position, chute.transform.position) > 1f);
         Assert.Null(flash.GetComponent<Light>());

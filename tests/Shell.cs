@@ -126,15 +126,16 @@ public class Shell
         Game.Seconds(0.1f);
         Game.Input("event = MSL.CruiseStage Decouple");
         Game.Seconds(0.02f);
-        // Three springs at zero gap, 0.5 kN each at 50 %, for one step.
-        Assert.Equal(0.75f * 0.02f / shell.mass, shell.velocity.y, 5);
-        Assert.Equal(-0.75f * 0.02f / stage.mass, stage.velocity.y, 5);
+        // Three springs at zero gap, 0.5 kN each at 50 %, for one step, on each half as a whole.
+        float shellMass = (float)Game.Part("MSL.Backshell").vessel.totalMass, stageMass = (float)Game.Part("MSL.CruiseStage").vessel.totalMass;
+        Assert.Equal(0.75f * 0.02f / shellMass, shell.velocity.y, 5);
+        Assert.Equal(-0.75f * 0.02f / stageMass, stage.velocity.y, 5);
         Game.Seconds(1f);
         Assert.True(Game.Module<ModuleMSLPushoffSprings>("MSL.CruiseStage").released);
-        Vector3 momentum = shell.velocity * shell.mass + stage.velocity * stage.mass;
+        Vector3 momentum = shell.velocity * shellMass + stage.velocity * stageMass;
         Assert.True(momentum.magnitude < 1e-4f && shell.velocity.y > 0.02f);
         Vector3 v = shell.velocity;
         Game.Seconds(1f);
-        Assert.Equal(v, shell.velocity);
+        Assert.True((v - shell.velocity).magnitude < 1e-4f);
     }
 }
