@@ -256,7 +256,8 @@ public static class Host
                     PartModule m = p == null ? null : p.Modules.FirstOrDefault(x => x.moduleName == what[2]);
                     FieldInfo f = m == null ? null : m.GetType().GetField(what[3], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     object value = f != null ? f.GetValue(m) : m != null ? m.GetType().GetProperty(what[3])?.GetValue(m) : null;
-                    Say("FIELD " + string.Join(" ", what.Skip(1)) + " = " + Convert.ToString(value, C));
+                    string text = value is System.Collections.IList ? string.Join(", ", ((System.Collections.IList)value).Cast<object>().Select(x => Convert.ToString(x, C))) : Convert.ToString(value, C);
+                    Say("FIELD " + string.Join(" ", what.Skip(1)) + " = " + text);
                     break;
                 }
             case "transform":

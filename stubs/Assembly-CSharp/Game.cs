@@ -155,10 +155,28 @@ public class EditorLogic : MonoBehaviour
         return p;
     }
 
-    // Attaches a part by its node to a node of another part: the nodes meet, the part joins the ship.
+    // Attaches a part by its node to a node of another part: the nodes meet, the part joins the ship. Its
+    // symmetry counterparts come along, each onto the node of that part at the same place turned about its axis.
     public void Attach(Part p, string nodeId, Part to, string toNodeId)
     {
-        AttachNode own = p.FindAttachNode(nodeId), at = to.FindAttachNode(toNodeId);
+        AttachNode at = to.FindAttachNode(toNodeId);
+        Join(p, nodeId, to, at);
+        for (int k = 0; k < p.symmetryCounterparts.Count; k++)
+        {
+            Quaternion turn = Quaternion.AngleAxis(360f * (k + 1) / (p.symmetryCounterparts.Count + 1), Vector3.up);
+            AttachNode mirror = to.attachNodes.FirstOrDefault(n => (n.position - turn * at.position).sqrMagnitude < 1e-4f);
+            if (mirror == null) continue;
+            p.symmetryCounterparts[k].transform.rotation = to.transform.rotation * turn * Quaternion.Inverse(to.transform.rotation) * p.transform.rotation;
+            Join(p.symmetryCounterparts[k], nodeId, to, mirror);
+        }
+        if (p.OnEditorAttach != null) p.OnEditorAttach();
+        GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartAttached, p);
+        GameEvents.onEditorShipModified.Fire(ship);
+    }
+
+    void Join(Part p, string nodeId, Part to, AttachNode at)
+    {
+        AttachNode own = p.FindAttachNode(nodeId);
         if (p.parent != null) { p.parent.children.Remove(p); foreach (AttachNode n in p.parent.attachNodes) if (n.attachedPart == p) n.attachedPart = null; }
         foreach (AttachNode n in p.attachNodes) if (n.attachedPart == p.parent) n.attachedPart = null;
         p.parent = to;
@@ -171,9 +189,6 @@ public class EditorLogic : MonoBehaviour
         foreach (Part q in p.Subtree()) if (!ship.parts.Contains(q)) ship.parts.Add(q);
         if (SelectedPart == p) SelectedPart = null;
         if (fresh) ShipConstruction.Start(p, PartModule.StartState.Editor);
-        if (p.OnEditorAttach != null) p.OnEditorAttach();
-        GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartAttached, p);
-        GameEvents.onEditorShipModified.Fire(ship);
     }
 
     void OnDestroy() { if (fetch == this) fetch = null; }

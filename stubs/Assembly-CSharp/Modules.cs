@@ -29,7 +29,8 @@ public class ModuleEngines : PartModule
     {
         propellants = node.GetNodes("PROPELLANT").Select(p => new Propellant { name = p.GetValue("name"), ratio = float.Parse(p.GetValue("ratio") ?? "1", CultureInfo.InvariantCulture) }).ToList();
     }
-    public override void OnStart(StartState state)
+    // The nozzles are there from the part's creation, before any module starts.
+    void Awake()
     {
         thrustTransforms = part.FindModelTransforms(thrustVectorTransformName).ToList();
         thrustTransformMultipliers = thrustTransforms.Select(t => 1f / thrustTransforms.Count).ToList();

@@ -111,18 +111,53 @@ public class Vessel : MonoBehaviour
         FlightGlobals.VesselsLoaded.Add(v);
         return v;
     }
+    // The vessel is one rigid body: the root part's, which its other parts share and which carries them (the
+    // game's joints, held stiff). A root that shared another body gets its own, moving as it did.
     void Adopt(Part root)
     {
+        if (HighLogic.LoadedSceneIsFlight && (root.rb == null || root.rb.gameObject != root.gameObject))
+        {
+            Rigidbody was = root.rb;
+            root.rb = root.gameObject.AddComponent<Rigidbody>();
+            if (was != null) { root.rb.velocity = was.GetPointVelocity(root.transform.position); root.rb.angularVelocity = was.angularVelocity; }
+        }
         foreach (Part p in root.Subtree())
         {
             p.vessel = this;
             parts.Add(p);
-            if (p.rb == null && HighLogic.LoadedSceneIsFlight)
-            {
-                p.rb = p.gameObject.AddComponent<Rigidbody>();
-                p.rb.mass = Math.Max(0.001f, p.mass + (float)p.GetResourceMass());
-            }
+            p.rb = root.rb;
         }
+        rootPos = root.transform.position;
+        rootRot = root.transform.rotation;
+        Balance();
+    }
+
+    Vector3 rootPos;
+    Quaternion rootRot = Quaternion.identity;
+    static Vessel() { EngineLoop.Stepped += () => { foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray()) if (v && v.rootPart) v.Carry(); }; }
+
+    // After the physics step the other parts follow the root's move (a part hung under another transform goes
+    // with that); the body then takes the vessel's mass and centre of mass.
+    void Carry()
+    {
+        Transform r = rootPart.transform;
+        Quaternion turn = r.rotation * Quaternion.Inverse(rootRot);
+        foreach (Part p in parts)
+            if (p && p != rootPart && p.transform.parent == null)
+            {
+                p.transform.position = r.position + turn * (p.transform.position - rootPos);
+                p.transform.rotation = turn * p.transform.rotation;
+            }
+        rootPos = r.position;
+        rootRot = r.rotation;
+        Balance();
+    }
+    void Balance()
+    {
+        Rigidbody rb = rootPart.rb;
+        if (rb == null) return;
+        rb.mass = Math.Max(0.001f, (float)GetTotalMass());
+        rb.centerOfMass = Quaternion.Inverse(rootPart.transform.rotation) * (CoM - rootPart.transform.position);
     }
 
     // The part and its subtree leave the vessel on a new one, which keeps the old one's situation.

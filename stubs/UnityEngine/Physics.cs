@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's physics, plainly: a Rigidbody integrates the forces, impulses and torques
 // it is given at each physics step (no gravity of its own, no collisions, no joint solving); joints keep
-// what they are set to; raycasts test enabled colliders by their world shape.
+// what they are set to, but a configurable joint's soft linear limit pulls like a rope; raycasts test
+// enabled colliders by their world shape.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,6 +66,7 @@ namespace UnityEngine
 
         internal static void Step(float dt)
         {
+            foreach (ConfigurableJoint j in ConfigurableJoint.all.ToArray()) if (j) j.Pull();
             foreach (Rigidbody rb in all.ToArray())
             {
                 if (!rb || rb.isKinematic || !rb.gameObject.activeInHierarchy) continue;
@@ -137,19 +139,39 @@ namespace UnityEngine
 
     public class ConfigurableJoint : Joint
     {
+        internal static readonly List<ConfigurableJoint> all = new List<ConfigurableJoint>();
+        internal override void Added() { all.Add(this); }
+        internal override void Kill() { all.Remove(this); base.Kill(); }
         public ConfigurableJointMotion xMotion, yMotion, zMotion, angularXMotion, angularYMotion, angularZMotion;
         public SoftJointLimit linearLimit;
         public SoftJointLimitSpring linearLimitSpring;
-        // The limit spring's pull where the anchors are further apart than the limit.
+        // The limit spring's pull, with its damper, where the anchors are further apart than the limit; worked
+        // for the step ahead on the two bodies' masses, shared by the joints between them, so that stiff springs
+        // stay steady.
         public override Vector3 currentForce
         {
             get
             {
-                if (connectedBody == null) return Vector3.zero;
-                Vector3 gap = connectedBody.transform.TransformPoint(connectedAnchor) - transform.TransformPoint(anchor);
+                Rigidbody own = GetComponent<Rigidbody>();
+                if (connectedBody == null || xMotion != ConfigurableJointMotion.Limited) return Vector3.zero;
+                Vector3 a = transform.TransformPoint(anchor), b = connectedBody.transform.TransformPoint(connectedAnchor), gap = b - a;
                 float excess = gap.magnitude - linearLimit.limit;
-                return excess > 0f ? gap.normalized * (linearLimitSpring.spring * excess) : Vector3.zero;
+                if (excess <= 0f) return Vector3.zero;
+                float rate = Vector3.Dot(connectedBody.GetPointVelocity(b) - (own != null ? own.GetPointVelocity(a) : Vector3.zero), gap.normalized);
+                float k = linearLimitSpring.spring, c = linearLimitSpring.damper, dt = Time.fixedDeltaTime;
+                float m = (own != null ? own.mass * connectedBody.mass / (own.mass + connectedBody.mass) : connectedBody.mass)
+                          / all.Count(j => j && j.gameObject == gameObject && j.connectedBody == connectedBody);
+                return gap.normalized * Mathf.Max(0f, (k * excess + (c + k * dt) * rate) / (1f + (c * dt + k * dt * dt) / m));
             }
+        }
+        // The soft limit acts like a rope: its pull draws the two bodies together at the anchors.
+        internal void Pull()
+        {
+            Vector3 f = currentForce;
+            if (f == Vector3.zero) return;
+            Rigidbody own = GetComponent<Rigidbody>();
+            if (own != null) own.AddForceAtPosition(f, transform.TransformPoint(anchor));
+            connectedBody.AddForceAtPosition(-f, connectedBody.transform.TransformPoint(connectedAnchor));
         }
     }
 
