@@ -49,7 +49,12 @@ public static class Host
             if (FlightGlobals.currentMainBody == null) FlightGlobals.currentMainBody = b;
             else Planetarium.fetch = new Planetarium { Sun = b };
         }
-        if (Planetarium.fetch == null) Planetarium.fetch = new Planetarium();
+        // The game always has a Sun: far off on the +x side unless the scenario gives and places one.
+        if (Planetarium.fetch == null)
+        {
+            Planetarium.fetch = new Planetarium { Sun = CelestialBody.Create(ConfigNode.Parse("name = Sun\nradius = 261600000")) };
+            Planetarium.fetch.Sun.position = new Vector3d(1.5e11, 0, 0);
+        }
 
         new GameObject("LoadingScreen").AddComponent<LoadingScreen>();
         AddonLoader.StartAddons(KSPAddon.Startup.Instantly);

@@ -14,7 +14,7 @@ public class Entry
     // The entry stack in flight over Mars with the Sun at sun (day side: +x); at is the situation at t = 0.
     public static void Fly(string at, string sun = "2e11, 0, 0")
     {
-        Game.Start(Game.Mars + "BODY {\nname = Sun\n}\nscene = FLIGHT\ncraft = Ships/VAB/MSL_Entry.craft\nAT {\ntime = 0\nsun = " + sun + "\n" + at + "}");
+        Game.Start(Game.Mars + "scene = FLIGHT\ncraft = Ships/VAB/MSL_Entry.craft\nAT {\ntime = 0\nsun = " + sun + "\n" + at + "}");
     }
 
     public static Vessel Ship { get { return FlightGlobals.ActiveVessel; } }

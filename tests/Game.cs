@@ -22,10 +22,6 @@ scaleHeight = 11100
 temperature = 210
 molarMass = 0.04334
 }
-BODY {
-name = Sun
-radius = 261600000
-}
 ";
 
     public static void Start(string scenario)
