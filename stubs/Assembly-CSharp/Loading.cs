@@ -228,7 +228,7 @@ public static class ShipConstruction
     static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
     // PART nodes with part = name_id, pos, rot, attPos, attPos0, attRot, attRot0, link = name_id (a child),
-    // attN = nodeId,name_id and srfN = srfAttach,name_id (what its nodes hold), sym, MODULE and RESOURCE.
+    // attN = nodeId,name_id[_x|y|z] and srfN = srfAttach,name_id (what its nodes hold), sym, MODULE and RESOURCE.
     public static ShipConstruct LoadShip(ConfigNode craft)
     {
         ShipConstruct ship = new ShipConstruct { shipName = craft.GetValue("ship") ?? "" };
@@ -267,7 +267,10 @@ public static class ShipConstruction
                 string[] s = a.Split(',');
                 AttachNode node = p.FindAttachNode(s[0].Trim());
                 Part other;
-                if (node != null && byId.TryGetValue(s[1].Trim(), out other)) { node.attachedPart = other; node.attachedPartId = other.flightID; }
+                // The game may write the node's offset after the id: name_id_x|y|z.
+                string held = s[1].Trim();
+                if (held.Contains("|")) held = held.Substring(0, held.LastIndexOf('_', held.IndexOf('|')));
+                if (node != null && byId.TryGetValue(held, out other)) { node.attachedPart = other; node.attachedPartId = other.flightID; }
             }
             foreach (string sym in n.GetValues("sym")) p.symmetryCounterparts.Add(byId[sym]);
         }
