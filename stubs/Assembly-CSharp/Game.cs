@@ -143,7 +143,7 @@ public class EditorLogic : MonoBehaviour
         editorCamera.transform.SetParent(transform, false);
     }
 
-    // A new part in hand, or the root of an empty ship.
+    // A new part in hand, or the root of an empty ship; its modules start at once, in hand too.
     public Part SpawnPart(AvailablePart info)
     {
         Part p = Part.Create(info);
@@ -151,29 +151,40 @@ public class EditorLogic : MonoBehaviour
         if (RootPart == null) RootPart = p;
         else SelectedPart = p;
         GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartCreated, p);
-        if (p == RootPart) { ship.parts.Add(p); ShipConstruction.Start(p, PartModule.StartState.Editor); }
+        if (p == RootPart) ship.parts.Add(p);
+        ShipConstruction.Start(p, PartModule.StartState.Editor);
         return p;
     }
 
-    // Attaches a part by its node to a node of another part: the nodes meet, the part joins the ship.
+    // Attaches a part by its node to a node of another part: the nodes meet, the part joins the ship. An
+    // attached part is moved as the player drags it: it comes off into the hand and is attached two frames later.
     public void Attach(Part p, string nodeId, Part to, string toNodeId)
     {
+        if (p.parent != null) { StartCoroutine(Move(p, nodeId, to, toNodeId)); return; }
         AttachNode own = p.FindAttachNode(nodeId), at = to.FindAttachNode(toNodeId);
-        if (p.parent != null) { p.parent.children.Remove(p); foreach (AttachNode n in p.parent.attachNodes) if (n.attachedPart == p) n.attachedPart = null; }
-        foreach (AttachNode n in p.attachNodes) if (n.attachedPart == p.parent) n.attachedPart = null;
         p.parent = to;
         to.children.Add(p);
         at.attachedPart = p; at.attachedPartId = p.flightID;
         own.attachedPart = to; own.attachedPartId = to.flightID;
         p.transform.position += to.transform.TransformPoint(at.position) - p.transform.TransformPoint(own.position);
         p.attPos0 = to.transform.InverseTransformPoint(p.transform.position);
-        bool fresh = !ship.parts.Contains(p);
         foreach (Part q in p.Subtree()) if (!ship.parts.Contains(q)) ship.parts.Add(q);
         if (SelectedPart == p) SelectedPart = null;
-        if (fresh) ShipConstruction.Start(p, PartModule.StartState.Editor);
         if (p.OnEditorAttach != null) p.OnEditorAttach();
         GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartAttached, p);
         GameEvents.onEditorShipModified.Fire(ship);
+    }
+
+    System.Collections.IEnumerator Move(Part p, string nodeId, Part to, string toNodeId)
+    {
+        p.parent.children.Remove(p);
+        foreach (AttachNode n in p.parent.attachNodes) if (n.attachedPart == p) n.attachedPart = null;
+        foreach (AttachNode n in p.attachNodes) if (n.attachedPart == p.parent) n.attachedPart = null;
+        p.parent = null;
+        SelectedPart = p;
+        yield return null;
+        yield return null;
+        Attach(p, nodeId, to, toNodeId);
     }
 
     void OnDestroy() { if (fetch == this) fetch = null; }

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's physics, plainly: a Rigidbody integrates the forces, impulses and torques
 // it is given at each physics step (no gravity of its own, no collisions, no joint solving); joints keep
-// what they are set to; raycasts test enabled colliders by their world shape.
+// what they are set to (a hinge holds its body on its anchor); raycasts test enabled colliders by their world shape.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,6 +75,17 @@ namespace UnityEngine
                 float w = rb.angularVelocity.magnitude;
                 if (w > 0f) rb.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, rb.angularVelocity / w) * rb.rotation;
             }
+            HashSet<Rigidbody> held = new HashSet<Rigidbody>();
+            foreach (Rigidbody rb in all.ToArray()) Hold(rb, dt, held);
+        }
+
+        // A body on a hinge is held after the step, the body it hangs on first.
+        static void Hold(Rigidbody rb, float dt, HashSet<Rigidbody> held)
+        {
+            HingeJoint h = rb ? rb.GetComponent<HingeJoint>() : null;
+            if (!held.Add(rb) || h == null || h.connectedBody == null) return;
+            Hold(h.connectedBody, dt, held);
+            h.Hold(rb, dt);
         }
     }
 
@@ -107,12 +118,24 @@ namespace UnityEngine
         public virtual Vector3 currentForce { get { return Vector3.zero; } }
     }
 
+    // Held plainly rather than solved: the body stays on its anchor and turns about the axis only, to the
+    // spring's target or by the motor's target velocity, within the limits.
     public class HingeJoint : Joint
     {
         public JointLimits limits;
         public JointSpring spring;
         public JointMotor motor;
         public bool useLimits, useSpring, useMotor;
+        internal void Hold(Rigidbody own, float dt)
+        {
+            Rigidbody c = connectedBody;
+            float a = useSpring ? spring.targetPosition : angle + (useMotor ? motor.targetVelocity * dt : 0f);
+            if (useLimits) a = Mathf.Clamp(a, limits.min, limits.max);
+            own.rotation = c.rotation * Rest * Quaternion.AngleAxis(a, axis);
+            own.position += c.transform.TransformPoint(connectedAnchor) - transform.TransformPoint(anchor);
+            own.velocity = c.GetPointVelocity(own.position);
+            own.angularVelocity = c.angularVelocity;
+        }
         // The turn about the axis since the bodies were joined, in degrees.
         public float angle
         {

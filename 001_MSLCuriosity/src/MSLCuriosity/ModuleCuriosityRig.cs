@@ -381,6 +381,7 @@ public class ModuleCuriosityRig : PartModule
         if (state == uiState && !force) return;
         uiState = state;
         Events["EnableRig"].guiActive = !running;
+        Events["DisableRig"].guiActive = running;
         Events["DeployMobility"].guiActive = stowed && !MobilityDeploying && !running;
         foreach (string name in rigControls) Fields[name].guiActive = running;
         UpdateArmUI();
