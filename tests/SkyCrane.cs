@@ -85,6 +85,7 @@ sym = MSL.SC.MLE_2
 }
 }");
         Game.Input("attach = MSL.SC.MLE top MSL.SkyCrane engine1");
+        Game.Seconds(0.06f);
         foreach (string mle in new[] { "MSL.SC.MLE", "MSL.SC.MLE#1" })
         {
             Assert.Equal("Right", Game.Module<ModulePartVariants>(mle).SelectedVariant.Name);

@@ -143,7 +143,7 @@ public class EditorLogic : MonoBehaviour
         editorCamera.transform.SetParent(transform, false);
     }
 
-    // A new part in hand, or the root of an empty ship.
+    // A new part in hand, or the root of an empty ship; its modules start at once, in hand too.
     public Part SpawnPart(AvailablePart info)
     {
         Part p = Part.Create(info);
@@ -151,14 +151,17 @@ public class EditorLogic : MonoBehaviour
         if (RootPart == null) RootPart = p;
         else SelectedPart = p;
         GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartCreated, p);
-        if (p == RootPart) { ship.parts.Add(p); ShipConstruction.Start(p, PartModule.StartState.Editor); }
+        if (p == RootPart) ship.parts.Add(p);
+        ShipConstruction.Start(p, PartModule.StartState.Editor);
         return p;
     }
 
     // Attaches a part by its node to a node of another part: the nodes meet, the part joins the ship. Its
     // symmetry counterparts come along, each onto the node of that part at the same place turned about its axis.
+    // An attached part is moved as the player drags it: it comes off into the hand and is attached two frames later.
     public void Attach(Part p, string nodeId, Part to, string toNodeId)
     {
+        if (p.parent != null) { StartCoroutine(Move(p, nodeId, to, toNodeId)); return; }
         AttachNode at = to.FindAttachNode(toNodeId);
         Join(p, nodeId, to, at);
         for (int k = 0; k < p.symmetryCounterparts.Count; k++)
@@ -177,18 +180,32 @@ public class EditorLogic : MonoBehaviour
     void Join(Part p, string nodeId, Part to, AttachNode at)
     {
         AttachNode own = p.FindAttachNode(nodeId);
-        if (p.parent != null) { p.parent.children.Remove(p); foreach (AttachNode n in p.parent.attachNodes) if (n.attachedPart == p) n.attachedPart = null; }
-        foreach (AttachNode n in p.attachNodes) if (n.attachedPart == p.parent) n.attachedPart = null;
+        if (p.parent != null) Detach(p);
         p.parent = to;
         to.children.Add(p);
         at.attachedPart = p; at.attachedPartId = p.flightID;
         own.attachedPart = to; own.attachedPartId = to.flightID;
         p.transform.position += to.transform.TransformPoint(at.position) - p.transform.TransformPoint(own.position);
         p.attPos0 = to.transform.InverseTransformPoint(p.transform.position);
-        bool fresh = !ship.parts.Contains(p);
         foreach (Part q in p.Subtree()) if (!ship.parts.Contains(q)) ship.parts.Add(q);
         if (SelectedPart == p) SelectedPart = null;
-        if (fresh) ShipConstruction.Start(p, PartModule.StartState.Editor);
+    }
+
+    static void Detach(Part p)
+    {
+        p.parent.children.Remove(p);
+        foreach (AttachNode n in p.parent.attachNodes) if (n.attachedPart == p) n.attachedPart = null;
+        foreach (AttachNode n in p.attachNodes) if (n.attachedPart == p.parent) n.attachedPart = null;
+        p.parent = null;
+    }
+
+    System.Collections.IEnumerator Move(Part p, string nodeId, Part to, string toNodeId)
+    {
+        Detach(p);
+        SelectedPart = p;
+        yield return null;
+        yield return null;
+        Attach(p, nodeId, to, toNodeId);
     }
 
     void OnDestroy() { if (fetch == this) fetch = null; }
