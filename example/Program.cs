@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.Loader;
 using KSP.UI.Screens;
 using UnityEngine;
 
@@ -34,8 +35,14 @@ public static class Host
         output = writer;
         KSPUtil.ApplicationRootPath = Path.GetFullPath(gameFolder) + "/";
         bool mm = scenario.GetValue("moduleManager") == "true";
+        // A copy installed in the game folder's GameData/MarsScienceLab/Plugins is loaded from there, as the game
+        // loads it; otherwise the build's own.
+        AssemblyLoadContext installed = new AssemblyLoadContext("GameData");
         foreach (string name in new[] { "MSLCuriosity", "MSLSkyCrane", "MSLAeroshell" }.Concat(mm ? new[] { "ModuleManager" } : new string[0]))
-            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(Assembly.Load(name)));
+        {
+            string dll = Path.GetFullPath(Path.Combine(gameFolder, "GameData", "MarsScienceLab", "Plugins", name + ".dll"));
+            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(File.Exists(dll) ? installed.LoadFromAssemblyPath(dll) : Assembly.Load(name)));
+        }
         // Other plug-ins the scenario says are installed, as empty assemblies of that name.
         foreach (string name in scenario.GetValues("assembly"))
             AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(name), AssemblyBuilderAccess.Run)));
@@ -202,10 +209,16 @@ public static class Host
         }
     }
 
+    // Name#n: the one of the n-th module (from 0) of the part that has it.
+    static T Pick<T>(Part p, string name, Func<PartModule, string, T> get) where T : class
+    {
+        string[] s = name.Split('#');
+        return p == null ? null : p.Modules.Select(m => get(m, s[0])).Where(x => x != null).Skip(s.Length > 1 ? int.Parse(s[1], C) : 0).FirstOrDefault();
+    }
+
     static void Event(string partName, string name)
     {
-        Part p = FindPart(partName);
-        BaseEvent e = p == null ? null : p.Modules.Select(m => m.Events[name]).FirstOrDefault(x => x != null);
+        BaseEvent e = Pick(FindPart(partName), name, (m, n) => m.Events[n]);
         if (e == null) { Say("NOTE no event " + name + " on " + partName); return; }
         Say("CLICK " + partName + " " + e.guiName);
         e.Invoke();
@@ -213,8 +226,7 @@ public static class Host
 
     static void Action(string partName, string name)
     {
-        Part p = FindPart(partName);
-        BaseAction a = p == null ? null : p.Modules.Select(m => m.Actions[name]).FirstOrDefault(x => x != null);
+        BaseAction a = Pick(FindPart(partName), name, (m, n) => m.Actions[n]);
         if (a == null) { Say("NOTE no action " + name + " on " + partName); return; }
         Say("ACTION " + partName + " " + a.guiName);
         a.Invoke(new KSPActionParam(KSPActionGroup.None, KSPActionType.Activate));
@@ -223,10 +235,9 @@ public static class Host
     // As the part menu does: the value, then the control's change callback.
     static void SetField(string partName, string name, string value)
     {
-        Part p = FindPart(partName);
-        PartModule m = p == null ? null : p.Modules.FirstOrDefault(x => x.Fields[name] != null);
+        PartModule m = Pick(FindPart(partName), name, (x, n) => x.Fields[n] != null ? x : null);
         if (m == null) { Say("NOTE no field " + name + " on " + partName); return; }
-        BaseField f = m.Fields[name];
+        BaseField f = m.Fields[name.Split('#')[0]];
         object old = f.GetValue(m);
         f.Read(value, m);
         UI_Control c = HighLogic.LoadedSceneIsEditor ? f.uiControlEditor : f.uiControlFlight;

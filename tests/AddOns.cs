@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Loader;
 using MSLAeroshell;
 using UnityEngine;
 using Xunit;
@@ -16,17 +14,8 @@ public class AddOns : IDisposable
     const string Editor = "scene = EDITOR\ncraft = Ships/VAB/MSL_Guided_Entry.craft\n";
     const string Kopernicus = "Kopernicus {\nBody {\nname = Kerbin\nProperties {\nradius = 1500000\nisHomeWorld = true\n}\n}\n}";
 
-    // MSLScale keeps its flag and scale in statics: each test starts, and leaves, a fresh launch's (flag down, no scale).
-    public AddOns() { FreshScale(); }
-    static void FreshScale()
-    {
-        typeof(MSLScale).GetField("done", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        typeof(MSLScale).GetField("Scale", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0.0);
-    }
-
     public void Dispose()
     {
-        FreshScale();
         File.Delete(Extra);
         foreach (string copy in Directory.GetFiles(Ships, "*_Scaled.craft")) File.Delete(copy);
     }
@@ -242,12 +231,7 @@ public class AddOns : IDisposable
         File.Copy(typeof(MSLDependencyCheck).Assembly.Location, dll, true);
         try
         {
-            Game.Start("scene = EDITOR\nmoduleManager = true\nassembly = TexturesUnlimited");
-            // The plug-in as installed: loaded from GameData/MarsScienceLab/Plugins in place of the build output.
-            Assembly installed = new AssemblyLoadContext("installed").LoadFromAssemblyPath(dll);
-            AssemblyLoader.loadedAssemblies.RemoveAll(a => a.name == "MSLAeroshell");
-            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(installed));
-            HighLogic.LoadScene(GameScenes.MAINMENU);
+            Game.Start("scene = MAINMENU\nmoduleManager = true\nassembly = TexturesUnlimited");
             Game.Seconds(0.02f);
             Assert.Contains("[MSL] dependency check: OK", Game.Log);
             Assert.Empty(PopupDialog.Open);
