@@ -45,7 +45,7 @@ public class AddOns : IDisposable
         Transform tank = Game.Part("MSL.DS.Tank").transform;
         Near(Vector3.up, tank.up);
         Game.Seconds(0.02f);
-        Near(Vector3.left, tank.up);
+        Near(-Vector3.right, tank.up);
         Near(new Vector3(-1, 10, 0), tank.position);
     }
 

@@ -184,7 +184,7 @@ public class PartLoader : LoadingSystem
                 if (!v.name.StartsWith("node_")) continue;
                 float[] f = v.value.Split(',').Select(x => float.Parse(x, C)).ToArray();
                 AttachNode n = new AttachNode { owner = p, position = new Vector3(f[0], f[1], f[2]) * p.rescaleFactor, orientation = new Vector3(f[3], f[4], f[5]), size = f.Length > 6 ? (int)f[6] : 1 };
-                if (v.name == "node_attach") { n.id = "srfAttach"; n.nodeType = AttachNode.NodeType.Surface; p.srfAttachNode = n; }
+                if (v.name == "node_attach") { n.id = "srfAttach"; p.srfAttachNode = n; }
                 else { n.id = v.name.Substring("node_stack_".Length); p.attachNodes.Add(n); }
             }
             foreach (ConfigNode r in cfg.GetNodes("RESOURCE"))

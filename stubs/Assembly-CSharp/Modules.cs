@@ -212,7 +212,7 @@ public class ScienceExperiment
 }
 public class ScienceData
 {
-    public string subjectID, title;
+    public string title;
 }
 
 // Deploying takes the experiment's data where the vessel is, once.
@@ -233,7 +233,7 @@ public class ModuleScienceExperiment : PartModule
         if (!HighLogic.LoadedSceneIsFlight || vessel == null || data.Count > 0) return;
         string biome = ScienceUtil.GetExperimentBiome(vessel.mainBody, vessel.latitude, vessel.longitude);
         string title = (experiment != null ? experiment.experimentTitle : experimentID) + " from " + vessel.mainBody.name + " " + biome;
-        data.Add(new ScienceData { subjectID = experimentID + "@" + vessel.mainBody.name + biome, title = title });
+        data.Add(new ScienceData { title = title });
         ScreenMessages.PostScreenMessage(title, 5f);
     }
     [KSPAction("Deploy")]

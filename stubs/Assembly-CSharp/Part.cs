@@ -33,7 +33,7 @@ public class PartModule : MonoBehaviour
     public enum StartState { None = 0, Editor = 1, PreLaunch = 2, Landed = 4, Docked = 8, Flying = 16, Splashed = 32, SubOrbital = 64, Orbital = 128 }
 
     public string moduleName;
-    public bool isEnabled = true, moduleIsEnabled = true;
+    public bool moduleIsEnabled = true;
     BaseFieldList fields;
     BaseEventList events;
     BaseActionList actions;
@@ -73,11 +73,9 @@ public class PartModule : MonoBehaviour
 
 public class AttachNode
 {
-    public enum NodeType { Stack, Surface }
     public string id;
     public Vector3 position, orientation;
     public int size = 1;
-    public NodeType nodeType;
     public Part owner, attachedPart;
     public uint attachedPartId;
     public GameObject icon;

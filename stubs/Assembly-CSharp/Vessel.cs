@@ -147,7 +147,6 @@ public class Vessel : MonoBehaviour
 
 public class CelestialBody : MonoBehaviour
 {
-    public string bodyName;
     public double Radius = 600000, gravParameter = 3.5316e12, atmosphereDepth;
     public bool atmosphere;
     // Sea-level pressure (kPa), scale height (m), temperature (K) and molar mass (kg/mol) of the atmosphere.
@@ -162,7 +161,6 @@ public class CelestialBody : MonoBehaviour
     {
         GameObject g = new GameObject(node.GetValue("name"));
         CelestialBody b = g.AddComponent<CelestialBody>();
-        b.bodyName = node.GetValue("name");
         CultureInfo c = CultureInfo.InvariantCulture;
         Func<string, double, double> num = (k, d) => node.HasValue(k) ? double.Parse(node.GetValue(k), c) : d;
         b.Radius = num("radius", b.Radius);

@@ -84,7 +84,6 @@ namespace UnityEngine
         // The host's script: click the control with this text; type this text into the field with this name or text.
         public static void Click(string text) { clicks.Add(text.Trim()); }
         public static void Type(string field, string text) { typing.Add(new KeyValuePair<string, string>(field, text)); }
-        public static bool Pending { get { return clicks.Count > 0 || typing.Count > 0; } }
 
         internal static void Reset() { clicks.Clear(); typing.Clear(); focused = nextName = ""; BeginFrame(); }
         internal static void BeginFrame() { Drawn.Clear(); row = null; depth = 0; y = 0f; Event.current = new Event(); }

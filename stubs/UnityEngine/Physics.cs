@@ -18,10 +18,10 @@ namespace UnityEngine
     {
         static readonly List<Rigidbody> all = new List<Rigidbody>();
         public float mass = 1f;
-        public Vector3 velocity, angularVelocity, centerOfMass;
+        public Vector3 velocity, angularVelocity;
         public Vector3 inertiaTensor = Vector3.one;
         public Quaternion inertiaTensorRotation = Quaternion.identity;
-        public bool useGravity = true, isKinematic;
+        public bool useGravity = true;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
         public int solverIterations = 6, solverVelocityIterations = 1;
@@ -33,7 +33,7 @@ namespace UnityEngine
 
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
-        public Vector3 worldCenterOfMass { get { return position + rotation * centerOfMass; } }
+        public Vector3 worldCenterOfMass { get { return position; } }
         public Vector3 GetPointVelocity(Vector3 point) { return velocity + Vector3.Cross(angularVelocity, point - worldCenterOfMass); }
 
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
@@ -81,7 +81,7 @@ namespace UnityEngine
                 Rigidbody own = j.GetComponent<Rigidbody>();
                 if (own != null && j.connectedBody != null && root.ContainsKey(j.connectedBody)) root[find(own)] = find(j.connectedBody);
             }
-            foreach (var group in all.Where(rb => rb && !rb.isKinematic && rb.gameObject.activeInHierarchy).GroupBy(find))
+            foreach (var group in all.Where(rb => rb && rb.gameObject.activeInHierarchy).GroupBy(find))
             {
                 List<Rigidbody> g = group.OrderBy(rb => Depth(rb.transform)).ToList();
                 float m = g.Sum(rb => rb.mass);
@@ -259,7 +259,7 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         internal static readonly List<Collider> all = new List<Collider>();
-        public bool enabled = true, isTrigger;
+        public bool enabled = true;
         public PhysicMaterial material, sharedMaterial;
         internal override void Added() { all.Add(this); }
         internal override void Kill() { all.Remove(this); base.Kill(); }
@@ -414,24 +414,23 @@ namespace UnityEngine
 
     public static class Physics
     {
-        static IEnumerable<RaycastHit> Hits(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        static IEnumerable<RaycastHit> Hits(Ray ray, float maxDistance, int layerMask)
         {
             foreach (Collider c in Collider.all.ToArray())
             {
                 RaycastHit hit;
                 if (!c || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
                 if (c.Raycast(ray, out hit, maxDistance)) yield return hit;
             }
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
         {
-            hit = Hits(new Ray(origin, direction), maxDistance, layerMask, QueryTriggerInteraction.UseGlobal).OrderBy(h => h.distance).FirstOrDefault();
+            hit = Hits(new Ray(origin, direction), maxDistance, layerMask).OrderBy(h => h.distance).FirstOrDefault();
             return hit.collider != null;
         }
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
-            return Hits(ray, maxDistance, layerMask, triggers).ToArray();
+            return Hits(ray, maxDistance, layerMask).ToArray();
         }
         public static void IgnoreCollision(Collider a, Collider b, bool ignore) { }
     }

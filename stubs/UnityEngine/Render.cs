@@ -169,12 +169,6 @@ namespace UnityEngine
             Vector3 d = new Vector3(p.x - Screen.width / 2f, p.y - Screen.height / 2f, f);
             return new Ray(transform.position, transform.TransformDirection(d));
         }
-        // The stand-in's host renders nothing, but lets the camera events fire around a render.
-        public void Render()
-        {
-            if (onPreCull != null) onPreCull(this);
-            if (onPostRender != null) onPostRender(this);
-        }
     }
 
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
