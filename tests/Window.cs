@@ -43,6 +43,15 @@ srf_velocity = 0, -1500, 5600
 
     static string Shown { get { return string.Join("\n", GUI.Drawn); } }
 
+    // A fresh flight with the window shown from its toolbar button.
+    static void Open(float wait)
+    {
+        Game.Start(Game.Mars + Entry);
+        Game.Seconds(0.1f);
+        Game.Input("toolbar = click");
+        Game.Seconds(wait);
+    }
+
     static void Descend(double speed, double mach)
     {
         Game.Input("altitude = 10000\nradarAltitude = 9000\natmDensity = 0.01\nverticalSpeed = -100\nsrfSpeed = " + speed + "\nmach = " + mach);
@@ -75,10 +84,7 @@ srf_velocity = 0, -1500, 5600
     [Fact]
     public void CountdownToTheMortarFollowsTheFallingSpeedAndMach()
     {
-        Game.Start(Game.Mars + Entry);
-        Game.Seconds(0.1f);
-        Game.Input("toolbar = click");
-        Game.Seconds(1f);
+        Open(1f);
         Game.Input("click = [+] EDL sequence");
         for (int i = 0; i < 12; i++)
         {
@@ -94,10 +100,7 @@ srf_velocity = 0, -1500, 5600
     {
         string file = Path.Combine(Game.Folder, "GameData/MarsScienceLab/PluginData/MSLStatusWindow.cfg");
         if (File.Exists(file)) File.Delete(file);
-        Game.Start(Game.Mars + Entry);
-        Game.Seconds(0.1f);
-        Game.Input("toolbar = click");
-        Game.Seconds(0.5f);
+        Open(0.5f);
         Game.Input("click = [+] Settings");
         for (int i = 0; i < 6; i++)
         {
@@ -106,10 +109,7 @@ srf_velocity = 0, -1500, 5600
         }
         Game.Seconds(0.1f);
         Assert.Equal("0.70", ConfigNode.Load(file).GetValue("scale"));
-        Game.Start(Game.Mars + Entry);
-        Game.Seconds(0.1f);
-        Game.Input("toolbar = click");
-        Game.Seconds(0.5f);
+        Open(0.5f);
         Assert.Contains("Settings   70 %", Shown);
     }
 }
