@@ -35,17 +35,22 @@ public static class Host
         output = writer;
         KSPUtil.ApplicationRootPath = Path.GetFullPath(gameFolder) + "/";
         bool mm = scenario.GetValue("moduleManager") == "true";
-        // A copy installed in the game folder's GameData/MarsScienceLab/Plugins is loaded from there, as the game
-        // loads it; otherwise the build's own.
+        // When the game folder has GameData/MarsScienceLab/Plugins, the plug-in's DLLs found there are loaded from
+        // there, as the game loads them; otherwise the build's own.
+        string plugins = Path.GetFullPath(Path.Combine(gameFolder, "GameData", "MarsScienceLab", "Plugins"));
         AssemblyLoadContext installed = new AssemblyLoadContext("GameData");
-        foreach (string name in new[] { "MSLCuriosity", "MSLSkyCrane", "MSLAeroshell" }.Concat(mm ? new[] { "ModuleManager" } : new string[0]))
+        foreach (string name in new[] { "MSLCuriosity", "MSLSkyCrane", "MSLAeroshell" })
         {
-            string dll = Path.GetFullPath(Path.Combine(gameFolder, "GameData", "MarsScienceLab", "Plugins", name + ".dll"));
-            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(File.Exists(dll) ? installed.LoadFromAssemblyPath(dll) : Assembly.Load(name)));
+            string dll = Path.Combine(plugins, name + ".dll");
+            if (!Directory.Exists(plugins)) Load(Assembly.Load(name));
+            else if (File.Exists(dll)) Load(installed.LoadFromAssemblyPath(dll));
         }
-        // Other plug-ins the scenario says are installed, as empty assemblies of that name.
+        if (mm) Load(Assembly.Load("ModuleManager"));
+        // Other plug-ins the scenario says are installed: the stand-in of that name where there is one (RealChute,
+        // FerramAerospaceResearch), else an empty assembly of that name.
         foreach (string name in scenario.GetValues("assembly"))
-            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(name), AssemblyBuilderAccess.Run)));
+            Load(File.Exists(Path.Combine(AppContext.BaseDirectory, name + ".dll")) ? Assembly.Load(name)
+                : AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(name), AssemblyBuilderAccess.Run));
         GameDatabase.Instance = new GameDatabase();
         GameDatabase.Instance.Load(Path.Combine(gameFolder, "GameData"));
         foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Localization")))
@@ -63,6 +68,11 @@ public static class Host
             Planetarium.fetch.Sun.position = new Vector3d(1.5e11, 0, 0);
         }
 
+        if (scenario.HasValue("version"))
+        {
+            int[] version = scenario.GetValue("version").Split('.').Select(int.Parse).ToArray();
+            Versioning.version_major = version[0]; Versioning.version_minor = version[1]; Versioning.Revision = version[2];
+        }
         new GameObject("LoadingScreen").AddComponent<LoadingScreen>();
         AddonLoader.StartAddons(KSPAddon.Startup.Instantly);
         if (mm) ModuleManager.PostPatchLoader.Run(AssemblyLoader.loadedAssemblies.Select(a => a.assembly));
@@ -90,6 +100,8 @@ public static class Host
         else foreach (ConfigNode at in scenario.GetNodes("AT").Where(a => Time(a) <= 0)) Apply(at);
         Flush();
     }
+
+    static void Load(Assembly a) { AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(a)); }
 
     static double Time(ConfigNode at) { return double.Parse(at.GetValue("time") ?? "0", C); }
 
@@ -163,6 +175,7 @@ public static class Host
                 case "srfSpeed": v.srfSpeed = D(value); break;
                 case "verticalSpeed": v.verticalSpeed = D(value); break;
                 case "mach": v.mach = D(value); break;
+                case "geeForce": v.geeForce = D(value); break;
                 case "atmDensity": v.atmDensity = D(value); break;
                 case "latitude": v.latitude = D(value); break;
                 case "longitude": v.longitude = D(value); break;
@@ -201,6 +214,7 @@ public static class Host
                 case "toolbar": ApplicationLauncher.Instance.buttons.ForEach(b => b.Click()); break;
                 case "click": UnityEngine.GUI.Click(value); break;
                 case "type": UnityEngine.GUI.Type(w[0], string.Join(" ", w.Skip(1))); break;
+                case "slide": UnityEngine.GUI.Slide(int.Parse(w[0], C), float.Parse(w[1], C)); break;
                 case "popupClick": if (!PopupDialog.Open.Any(p => p.Click(value))) Say("NOTE no popup button " + value); break;
                 case "popupType": if (!PopupDialog.Open.Any(p => p.Type(value))) Say("NOTE no popup text input"); break;
                 case "print": Print(w); break;
@@ -244,6 +258,14 @@ public static class Host
         if (c != null && c.onFieldChanged != null) c.onFieldChanged(f, old);
     }
 
+    // A part's transform, or else the active scene object named by the rest of the words.
+    static Transform Under(string[] what)
+    {
+        Part p = FindPart(what[1]);
+        GameObject g = p != null ? p.gameObject : GameObject.Find(string.Join(" ", what.Skip(1)));
+        return g != null ? g.transform : null;
+    }
+
     static void Print(string[] what)
     {
         switch (what[0])
@@ -276,15 +298,59 @@ public static class Host
                     Say("FIELD " + string.Join(" ", what.Skip(1)) + " = " + text);
                     break;
                 }
+            case "info":
+                {
+                    Part p = FindPart(what[1]) ?? PartLoader.getPartInfoByName(what[1])?.partPrefab;
+                    if (p == null) { Say("NOTE no part " + what[1]); break; }
+                    Say("INFO " + p.partInfo.title + " (" + p.partInfo.name + "): mass " + (p.prefabMass + p.GetModuleMass(p.prefabMass)).ToString("0.###", C)
+                        + " t, cost " + (p.partInfo.cost + p.GetModuleCosts(p.partInfo.cost)).ToString("0.##", C));
+                    foreach (AvailablePart.ModuleInfo m in p.partInfo.moduleInfos)
+                        output.WriteLine("  " + m.moduleName + ": " + m.info.Replace("\n", "\n    "));
+                    break;
+                }
             case "transform":
                 {
                     Part p = FindPart(what[1]);
-                    Transform t = p == null ? null : what.Length > 2 ? p.FindModelTransform(what[2]) : p.transform;
+                    Transform t = p != null && what.Length > 2 ? p.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == string.Join(" ", what.Skip(2))) : Under(what);
                     Say(t == null ? "NOTE no transform " + string.Join(" ", what.Skip(1))
-                        : "TRANSFORM " + string.Join(" ", what.Skip(1)) + " parent " + (t.parent != null ? t.parent.name : "-") + " local " + t.localPosition.ToString("F3")
-                          + " " + t.localRotation.eulerAngles.ToString("F1") + " scale " + t.localScale.ToString("F3") + " world " + t.position.ToString("F3"));
+                        : "TRANSFORM " + string.Join(" ", what.Skip(1)) + (t.gameObject.activeInHierarchy ? " active" : " inactive") + " parent " + (t.parent != null ? t.parent.name : "-")
+                          + " local " + t.localPosition.ToString("F3") + " " + t.localRotation.eulerAngles.ToString("F1") + " scale " + t.localScale.ToString("F3") + " world " + t.position.ToString("F3"));
                     break;
                 }
+            case "lines":
+                foreach (LineRenderer l in Under(what)?.GetComponentsInChildren<LineRenderer>(true) ?? new LineRenderer[0])
+                    Say("LINE " + l.name + (l.enabled ? " enabled " : " disabled ") + l.positionCount + " points"
+                        + (l.positionCount > 0 ? " from " + l.GetPosition(0).ToString("F3") + " to " + l.GetPosition(l.positionCount - 1).ToString("F3") : ""));
+                break;
+            case "mesh":
+                {
+                    Part p = FindPart(what[1]);
+                    Transform t = p?.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == string.Join(" ", what.Skip(2)));
+                    MeshFilter f = t != null ? t.GetComponent<MeshFilter>() : null;
+                    Say(f == null || f.sharedMesh == null ? "NOTE no mesh " + string.Join(" ", what.Skip(1))
+                        : "MESH " + string.Join(" ", what.Skip(1)) + " uv " + string.Join(" ", f.sharedMesh.uv.Select(u => "(" + u.x.ToString("F3", C) + ", " + u.y.ToString("F3", C) + ")")));
+                    break;
+                }
+            case "torque":
+                foreach (PartModule m in FindPart(what[1])?.Modules.Where(m => m is ITorqueProvider) ?? new PartModule[0])
+                {
+                    Vector3 pos, neg;
+                    ((ITorqueProvider)m).GetPotentialTorque(out pos, out neg);
+                    Say("TORQUE " + what[1] + " " + m.moduleName + " pos " + pos.ToString("F3") + " neg " + neg.ToString("F3"));
+                }
+                break;
+            case "config":
+                foreach (ConfigNode n in GameDatabase.Instance.GetConfigNodes(what[1]).Where(n => what.Length < 3 || n.GetValue("name") == what[2]))
+                {
+                    Say("CONFIG " + what[1]);
+                    output.WriteLine(n.ToString());
+                }
+                break;
+            case "colliders":
+                foreach (Collider c in Under(what)?.GetComponentsInChildren<Collider>(true) ?? new Collider[0])
+                    Say("COLLIDER " + c.name + " " + c.GetType().Name + (c.enabled ? " enabled" : " disabled"));
+                break;
+            case "hover": Say("HOVER " + (Mouse.HoveredPart != null ? Mouse.HoveredPart.partInfo.name : "-")); break;
             case "joints":
                 foreach (HingeJoint h in FindPart(what[1]).GetComponentsInChildren<HingeJoint>())
                     Say("JOINT " + h.name + " angle " + h.angle.ToString("F1", C) + (h.useMotor ? " motor " + h.motor.targetVelocity.ToString("F1", C) + " deg/s" : "")

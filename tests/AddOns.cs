@@ -226,9 +226,10 @@ public class AddOns : IDisposable
     [Fact]
     public void WithEverythingInPlaceTheCheckLogsOk()
     {
-        string plugins = Path.Combine(Game.Folder, "GameData", "MarsScienceLab", "Plugins"), dll = Path.Combine(plugins, "MSLAeroshell.dll");
+        string plugins = Path.Combine(Game.Folder, "GameData", "MarsScienceLab", "Plugins");
         Directory.CreateDirectory(plugins);
-        File.Copy(typeof(MSLDependencyCheck).Assembly.Location, dll, true);
+        foreach (string dll in new[] { "MSLCuriosity", "MSLSkyCrane", "MSLAeroshell" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, dll + ".dll"), Path.Combine(plugins, dll + ".dll"), true);
         try
         {
             Game.Start("scene = MAINMENU\nmoduleManager = true\nassembly = TexturesUnlimited");

@@ -84,9 +84,13 @@ namespace UnityEngine
         // The host's script: click the control with this text; type this text into the field with this name or text.
         public static void Click(string text) { clicks.Add(text.Trim()); }
         public static void Type(string field, string text) { typing.Add(new KeyValuePair<string, string>(field, text)); }
+        // Move the n-th slider drawn in a frame (counting from 0) to this value.
+        public static void Slide(int n, float value) { slideIndex = n; slideValue = value; }
+        static int slideIndex = -1, sliders;
+        internal static float slideValue;
 
-        internal static void Reset() { clicks.Clear(); typing.Clear(); focused = nextName = ""; BeginFrame(); }
-        internal static void BeginFrame() { Drawn.Clear(); row = null; depth = 0; y = 0f; Event.current = new Event(); }
+        internal static void Reset() { clicks.Clear(); typing.Clear(); focused = nextName = ""; slideIndex = -1; BeginFrame(); }
+        internal static void BeginFrame() { Drawn.Clear(); row = null; depth = 0; y = 0f; sliders = 0; Event.current = new Event(); }
         internal static void Put(string text)
         {
             if (row != null) row.Add(text); else Drawn.Add(text);
@@ -110,6 +114,12 @@ namespace UnityEngine
             if (i < 0) return false;
             clicks.RemoveAt(i);
             focused = "";
+            return true;
+        }
+        internal static bool Slid()
+        {
+            if (sliders++ != slideIndex) return false;
+            slideIndex = -1;
             return true;
         }
         internal static string Typed(string text)
@@ -158,6 +168,7 @@ namespace UnityEngine
         }
         public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] options)
         {
+            if (GUI.Slid()) value = Mathf.Clamp(GUI.slideValue, left, right);
             GUI.Put("<" + value + " of " + left + ".." + right + ">");
             return value;
         }

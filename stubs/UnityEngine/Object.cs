@@ -172,6 +172,8 @@ namespace UnityEngine
                 copy.components.Add(cc);
                 map[c] = cc;
             }
+            // Registered as AddComponent registers them (colliders for raycasts, bodies and joints for physics).
+            foreach (Component cc in copy.components.Skip(1).ToArray()) cc.Added();
             foreach (Transform child in t.children)
             {
                 GameObject cg = (GameObject)child.gameObject.Copy(map);
