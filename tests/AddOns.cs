@@ -146,10 +146,11 @@ public class AddOns : IDisposable
         Assert.Equal(0.1f * 1.2f * 1.2f * 1.2f, tank.prefabMass, 4);
         Assert.Equal(0.48f, tank.FindModuleImplementing<ModuleMSLComponentMount>().snapRadius, 4);
         string copy = File.ReadAllText(Path.Combine(Ships, "MSL_Guided_Entry_Scaled.craft"));
-        Assert.Contains("ship = MSL Guided Entry (0.75x)\nsize = 2.25,0.75,2.25\n", copy);
-        Assert.Contains("pos = 0.000000,10.000000,0.000000\n\tattPos0 = 0.000000,7.500000,0.000000\n", copy);
-        Assert.Contains("attN = mount2,MSL.DS.Tank_2_-0.7500000000|0.0000000000|0.0000000000\n", copy);
-        Assert.Contains("pos = -0.750000,10.000000,0.000000\n\tattPos = 0.150000,0.000000,0.000000\n", copy);
+        // The parts grow by 0.75 / 0.625 = 1.2, and so do the distances between them.
+        Assert.Contains("ship = MSL Guided Entry (0.75x)\nsize = 3.6,1.2,3.6\n", copy);
+        Assert.Contains("pos = 0.000000,10.000000,0.000000\n\tattPos0 = 0.000000,12.000000,0.000000\n", copy);
+        Assert.Contains("attN = mount2,MSL.DS.Tank_2_-1.2000000000|0.0000000000|0.0000000000\n", copy);
+        Assert.Contains("pos = -1.200000,10.000000,0.000000\n\tattPos = 0.240000,0.000000,0.000000\n", copy);
         Assert.True(File.Exists(Path.Combine(Ships, "MSL_Curiosity_2012_Scaled.craft")));
     }
 

@@ -199,7 +199,7 @@ sym = MSL.SC.MLE_2
     public void BridleWithNothingBelowSaysSo()
     {
         Game.Start(Game.Mars + "scene = FLIGHT\nVESSEL {\nPART {\npart = MSL.SkyCrane_1\n}\n}");
-        Game.Input("event = MSL.SkyCrane StartLowering");
-        Assert.Equal("no rover attached", Game.Module<ModuleMSLBridle>("MSL.SkyCrane").status);
+        Game.Input("event = MSL.SkyCrane StartLowering\nprint = menu");
+        Assert.Contains("  Bridle: no rover attached", Game.Output.ToString());
     }
 }

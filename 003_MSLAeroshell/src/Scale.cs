@@ -298,7 +298,7 @@ namespace MSLAeroshell
                     if (!File.Exists(source)) continue;
                     // Overwritten on every main menu entry. The ship name gets a tag such as "
                     // (0.75x)".
-                    File.WriteAllText(file, ScaleCraft(File.ReadAllText(source), Scale, " (" + Scale.ToString("0.###", C) + "x)"));
+                    File.WriteAllText(file, ScaleCraft(File.ReadAllText(source), Scale / StockScale, " (" + Scale.ToString("0.###", C) + "x)"));
                     Debug.Log("[MSLAeroshell] scale: wrote " + file);
                 }
                 catch (Exception e)
@@ -328,9 +328,9 @@ namespace MSLAeroshell
                     {
                         if (m.Groups[2].Value == "pos")
                         {
-                            // The first pos stays fixed and later parts move toward it. With root
-                            // (0,10,0), a part at (0,12,0) and s = 0.75, the part goes to
-                            // (0,11.5,0).
+                            // The first pos stays fixed and later parts move away from it as the
+                            // parts grow. With root (0,10,0), a part at (0,12,0) and s = 1.2 (0.75 /
+                            // 0.625), the part goes to (0,12.4,0).
                             if (root == null) root = (double[])v.Clone();
                             for (int j = 0; j < v.Length && j < root.Length; j++)
                                 v[j] = root[j] + (v[j] - root[j]) * s;

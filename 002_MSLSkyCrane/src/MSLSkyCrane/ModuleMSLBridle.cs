@@ -125,6 +125,7 @@ namespace MSLSkyCrane
             if (rover == null)
             {
                 status = Text.Get("#MSL_SkyCrane_UI_no_rover_attached");
+                Fields["status"].guiActive = true;
                 return;
             }
 
