@@ -258,6 +258,9 @@ public static class Host
         if (c != null && c.onFieldChanged != null) c.onFieldChanged(f, old);
     }
 
+    // The transform anywhere under the part named by the words after the part's name.
+    static Transform Named(Part p, string[] what) { return p?.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == string.Join(" ", what.Skip(2))); }
+
     // A part's transform, or else the active scene object named by the rest of the words.
     static Transform Under(string[] what)
     {
@@ -311,7 +314,7 @@ public static class Host
             case "transform":
                 {
                     Part p = FindPart(what[1]);
-                    Transform t = p != null && what.Length > 2 ? p.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == string.Join(" ", what.Skip(2))) : Under(what);
+                    Transform t = p != null && what.Length > 2 ? Named(p, what) : Under(what);
                     Say(t == null ? "NOTE no transform " + string.Join(" ", what.Skip(1))
                         : "TRANSFORM " + string.Join(" ", what.Skip(1)) + (t.gameObject.activeInHierarchy ? " active" : " inactive") + " parent " + (t.parent != null ? t.parent.name : "-")
                           + " local " + t.localPosition.ToString("F3") + " " + t.localRotation.eulerAngles.ToString("F1") + " scale " + t.localScale.ToString("F3") + " world " + t.position.ToString("F3"));
@@ -324,8 +327,7 @@ public static class Host
                 break;
             case "mesh":
                 {
-                    Part p = FindPart(what[1]);
-                    Transform t = p?.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == string.Join(" ", what.Skip(2)));
+                    Transform t = Named(FindPart(what[1]), what);
                     MeshFilter f = t != null ? t.GetComponent<MeshFilter>() : null;
                     Say(f == null || f.sharedMesh == null ? "NOTE no mesh " + string.Join(" ", what.Skip(1))
                         : "MESH " + string.Join(" ", what.Skip(1)) + " uv " + string.Join(" ", f.sharedMesh.uv.Select(u => "(" + u.x.ToString("F3", C) + ", " + u.y.ToString("F3", C) + ")")));

@@ -87,7 +87,7 @@ namespace UnityEngine
         // Move the n-th slider drawn in a frame (counting from 0) to this value.
         public static void Slide(int n, float value) { slideIndex = n; slideValue = value; }
         static int slideIndex = -1, sliders;
-        internal static float slideValue;
+        static float slideValue;
 
         internal static void Reset() { clicks.Clear(); typing.Clear(); focused = nextName = ""; slideIndex = -1; BeginFrame(); }
         internal static void BeginFrame() { Drawn.Clear(); row = null; depth = 0; y = 0f; sliders = 0; Event.current = new Event(); }
@@ -116,11 +116,12 @@ namespace UnityEngine
             focused = "";
             return true;
         }
-        internal static bool Slid()
+        // The value of the slider being drawn: the scripted one, within its range, when it is the one to move.
+        internal static float Slid(float value, float left, float right)
         {
-            if (sliders++ != slideIndex) return false;
+            if (sliders++ != slideIndex) return value;
             slideIndex = -1;
-            return true;
+            return Mathf.Clamp(slideValue, left, right);
         }
         internal static string Typed(string text)
         {
@@ -168,7 +169,7 @@ namespace UnityEngine
         }
         public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] options)
         {
-            if (GUI.Slid()) value = Mathf.Clamp(GUI.slideValue, left, right);
+            value = GUI.Slid(value, left, right);
             GUI.Put("<" + value + " of " + left + ".." + right + ">");
             return value;
         }
