@@ -255,6 +255,6 @@ public class AddOns : IDisposable
         Transform lid = Find(chute.iconPrefab, "PCC_Lid");
         Near(new Vector3(0, -0.2f, 0), chute.iconPrefab.transform.InverseTransformPoint(lid.position));
         Near(Vector3.down, lid.up);
-        Assert.Equal("Parachute", chute.moduleInfos.Single(m => m.moduleName == "Parachute").moduleDisplayName);
+        Assert.Single(chute.moduleInfos, m => m.moduleDisplayName == "Parachute");
     }
 }

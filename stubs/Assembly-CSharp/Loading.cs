@@ -199,7 +199,7 @@ public class PartLoader : LoadingSystem
             foreach (PartModule m in p.Modules)
             {
                 string text = m.GetInfo();
-                if (!string.IsNullOrEmpty(text)) info.moduleInfos.Add(new AvailablePart.ModuleInfo { moduleName = m.moduleName, moduleDisplayName = m.GetModuleDisplayName(), info = text });
+                if (!string.IsNullOrEmpty(text)) info.moduleInfos.Add(new AvailablePart.ModuleInfo { moduleName = m.GetModuleDisplayName(), moduleDisplayName = m.GetModuleDisplayName(), info = text });
             }
             // The icon is a copy of the model without its colliders.
             info.iconPrefab = UnityEngine.Object.Instantiate(model.gameObject);
