@@ -136,7 +136,7 @@ namespace MSLAeroshell {
                 float throttle;
                 // Ports left out of this step's solve get zero throttle.
                 if (!group.throttle.TryGetValue(t, out throttle)) throttle = 0f;
-                float thrust = CalculateThrust(throttle, ref success);
+                float thrust = CalculateThrust(throttle * thrusterPower * thrustPercentage * 0.01f, ref success);
                 thrustForces[i] = thrust;
                 bool fired = thrust > 0f && success;
                 operating |= fired;

@@ -92,10 +92,11 @@ public class ModuleRCS : PartModule
     public void DeactivatePowerFX() { }
     public void UpdatePowerFX(bool running, int transformIndex, float power) { }
     void UpdatePropellantStatus() { }
-    public float CalculateThrust(float throttle, ref bool success)
+    // The force asked of a port, delivered in full.
+    public float CalculateThrust(float totalForce, ref bool success)
     {
         success = true;
-        return thrusterPower * thrustPercentage * 0.01f * throttle;
+        return totalForce;
     }
 
     // The pilot's rotation and translation, in world axes through the vessel's reference transform.
@@ -127,7 +128,7 @@ public class ModuleRCS : PartModule
             Transform t = thrusterTransforms[i];
             Vector3 push = -(useZaxis ? t.forward : t.up);
             Vector3 torque = Vector3.Cross(t.position - com, push);
-            float thrust = CalculateThrust(Mathf.Clamp01(Vector3.Dot(torque.normalized, -inputRot) + Vector3.Dot(push, -inputLin)), ref success);
+            float thrust = CalculateThrust(Mathf.Clamp01(Vector3.Dot(torque.normalized, -inputRot) + Vector3.Dot(push, -inputLin)) * thrusterPower * thrustPercentage * 0.01f, ref success);
             thrustForces[i] = thrust;
             if (thrust <= 0f) continue;
             part.AddForceAtPosition(push * thrust, t.position);
