@@ -95,6 +95,8 @@ public class ModuleCuriosityRig : PartModule
     bool running;
     int unpackedFrames;
     float movingMass;
+    // One contact material for all the links' colliders, made at the first enable.
+    PhysicMaterial contact;
     Vector3 lastPosition;
 
     readonly List<Link> all = new List<Link>();
@@ -564,10 +566,13 @@ public class ModuleCuriosityRig : PartModule
             c.enabled = true;
             MeshCollider mesh = c as MeshCollider;
             if (mesh != null) mesh.convex = true;
-            PhysicMaterial contact = new PhysicMaterial("CuriosityContact");
-            contact.dynamicFriction = 0.65f;
-            contact.staticFriction = 0.75f;
-            contact.bounciness = 0f;
+            if (contact == null)
+            {
+                contact = new PhysicMaterial("CuriosityContact");
+                contact.dynamicFriction = 0.65f;
+                contact.staticFriction = 0.75f;
+                contact.bounciness = 0f;
+            }
             c.material = contact;
         }
         if (sphereWheels && l.kind == "drive" && l.colliders.Count > 0)
@@ -1040,6 +1045,7 @@ public class ModuleCuriosityRig : PartModule
         bool wasOn = rigOn;
         StopRig();
         rigOn = wasOn;
+        if (contact != null) Destroy(contact);
     }
 
     // ---------------- Arm operations ----------------
