@@ -1136,6 +1136,8 @@ namespace MSLAeroshell
           p.RemoveShield(this);
       }
       protectedParts.Clear();
+      // With no part shielded, PayloadNoFlame puts the payload meshes it moved back on layer 0.
+      PayloadNoFlame();
       // Names in noFlameMeshes stay on noFlameLayer; Show then restores the payload layers.
       DropProxy(noFlameMeshes.Split(','));
       Show();
