@@ -20,6 +20,8 @@ namespace MSLAeroshell
             public AttachNode node;
             public Renderer icon;
             public Renderer overlay;
+            // Kept apart from the overlay, which may be gone with its icon before the record is.
+            public Material material;
             public Vector3 scale;
             public bool shrunk;
         }
@@ -287,6 +289,7 @@ namespace MSLAeroshell
                 mr.sharedMaterial = m;
 
                 rec.overlay = mr;
+                rec.material = m;
             }
         }
 
@@ -412,12 +415,12 @@ namespace MSLAeroshell
             foreach (GameObject g in dead)
             {
                 Rec r;
-                if (g != null && recs.TryGetValue(g, out r) && r.overlay != null)
+                if (recs.TryGetValue(g, out r) && r.material != null)
                 {
                     // Each overlay owns its own material, so the material is destroyed together
-                    // with it.
-                    Destroy(r.overlay.sharedMaterial);
-                    Destroy(r.overlay.gameObject);
+                    // with it, also when the overlay went with its icon.
+                    Destroy(r.material);
+                    if (r.overlay != null) Destroy(r.overlay.gameObject);
                 }
                 recs.Remove(g);
             }
@@ -432,10 +435,10 @@ namespace MSLAeroshell
             {
                 // Shrunk icons get their scale back when the add-on goes away.
                 if (kv.Key != null && kv.Value.shrunk) kv.Key.transform.localScale = kv.Value.scale;
-                if (kv.Value.overlay != null)
+                if (kv.Value.material != null)
                 {
-                    Destroy(kv.Value.overlay.sharedMaterial);
-                    Destroy(kv.Value.overlay.gameObject);
+                    Destroy(kv.Value.material);
+                    if (kv.Value.overlay != null) Destroy(kv.Value.overlay.gameObject);
                 }
             }
             recs.Clear();
