@@ -13,7 +13,7 @@ namespace MSLAeroshell
         static readonly double HeadingBankCos = Math.Cos(30.0 * Math.PI / 180.0);
         public static double Predict(EntryRangeState state, double bank, Func<double, double> densityAtAltitude)
         {
-            double altitude = state.Altitude, speed = Math.Max(1.0, state.Speed), r = state.Radius + altitude, gamma = state.Gamma, angle = 0.0, mass = state.Mass, ballast = state.Ballast;
+            double altitude = state.Altitude, speed = Math.Max(1.0, state.Speed), r = state.Radius + altitude, gamma = state.Gamma, distance = 0.0, mass = state.Mass, ballast = state.Ballast;
             // The caller's bank applies above the culmination speed and a fixed 30° bank below it.
             // Culmination is 1100 m/s when HeadingSpeed is not positive.
             double cb = Math.Cos(bank * Math.PI / 180.0), dt = 0.5, culmination = state.HeadingSpeed > 0.0 ? state.HeadingSpeed : 1100.0;
@@ -26,16 +26,16 @@ namespace MSLAeroshell
                 double drag = 0.5 * rho * speed * speed * state.ReferenceArea * state.Cd / mass, gravity = state.GravityParameter / (r * r);
                 double sg = Math.Sin(gamma), cg = Math.Cos(gamma);
                 double dv = -drag - gravity * sg;
-                double lift = ballast > 0.0 ? state.LiftDrag : 0.0;
-                double useBank = speed > culmination ? cb : HeadingBankCos;
-                double dg = lift * drag * useBank / speed + (speed / r - gravity / speed) * cg;
+                double liftDrag = ballast > 0.0 ? state.LiftDrag : 0.0;
+                double bankCos = speed > culmination ? cb : HeadingBankCos;
+                double dg = liftDrag * drag * bankCos / speed + (speed / r - gravity / speed) * cg;
                 // Horizontal travel is scaled by Radius / r so the distance is measured at the
                 // surface, not at altitude.
-                angle += speed * cg * dt * state.Radius / r; altitude += speed * sg * dt; speed = Math.Max(1.0, speed + dv * dt); gamma += dg * dt; r = state.Radius + altitude;
+                distance += speed * cg * dt * state.Radius / r; altitude += speed * sg * dt; speed = Math.Max(1.0, speed + dv * dt); gamma += dg * dt; r = state.Radius + altitude;
                 // Ends a trajectory that is climbing above twice the atmosphere depth.
                 if (altitude > state.AtmosphereDepth * 2.0 && gamma > 0.0) break;
             }
-            return angle;
+            return distance;
         }
     }
 }

@@ -353,19 +353,19 @@ namespace MSLAeroshell
             if (vessel == null || vessel.srfSpeed < 10) return 0;
             // Below 10 m/s the surface velocity is too small to define a bank plane, so 0 is
             // returned.
-            Vector3 velocity = vessel.srf_velocity, down = ((Vector3)(vessel.CoMD - vessel.mainBody.position)).normalized;
-            Vector3 downrange = Vector3.ProjectOnPlane(down, velocity).normalized;
+            Vector3 velocity = vessel.srf_velocity, up = ((Vector3)(vessel.CoMD - vessel.mainBody.position)).normalized;
+            Vector3 liftUp = Vector3.ProjectOnPlane(up, velocity).normalized;
             // Zero bank is when the balance axis, seen along the velocity, points away from the
             // body. The sign is right-handed about the velocity, as for measuredBank.
-            return Vector3.SignedAngle(downrange, Vector3.ProjectOnPlane(part.transform.TransformDirection(balanceAxis), velocity), velocity);
+            return Vector3.SignedAngle(liftUp, Vector3.ProjectOnPlane(part.transform.TransformDirection(balanceAxis), velocity), velocity);
         }
 
         public float PreBank()
         {
             if (vessel == null || vessel.srfSpeed < 10) return 0;
             Vector3 velocity = vessel.srf_velocity, up = (vessel.CoMD - vessel.mainBody.position).normalized;
-            Vector3 velocityNormal = velocity.normalized, down = Vector3.ProjectOnPlane(up, velocity).normalized;
-            Vector3 crossrange = Vector3.Cross(velocityNormal, down).normalized;
+            Vector3 velocityNormal = velocity.normalized, liftUp = Vector3.ProjectOnPlane(up, velocity).normalized;
+            Vector3 crossrange = Vector3.Cross(velocityNormal, liftUp).normalized;
             Vector3d target = vessel.mainBody.GetWorldSurfacePosition(targetLatitude, targetLongitude, 0);
             Vector3 targetUp = (Vector3)(target - vessel.mainBody.position).normalized;
             // The dot product is clamped to [-1, 1] because rounding can push it past 1 and make
@@ -404,10 +404,10 @@ namespace MSLAeroshell
             predictionBody = body;
             // The delegate is created once and reused on every replan.
             if (densityAtAltitude == null) densityAtAltitude = DensityAtAltitude;
-            Vector3d out_ = (vessel.CoMD - body.position).normalized;
+            Vector3d outward = (vessel.CoMD - body.position).normalized;
             // The flight-path angle is clamped to asin(±0.99) ≈ ±81.9° so it never reaches
             // vertical.
-            double gamma = System.Math.Asin(System.Math.Max(-0.99, System.Math.Min(0.99, Vector3d.Dot(vessel.srf_velocity.normalized, out_))));
+            double gamma = System.Math.Asin(System.Math.Max(-0.99, System.Math.Min(0.99, Vector3d.Dot(vessel.srf_velocity.normalized, outward))));
             double ballast = 0;
             foreach (var p in vessel.parts)
                 if (Is(p, "MSL.EBMD")) ballast += (p.mass + p.GetResourceMass()) * 1000d;
@@ -459,8 +459,8 @@ namespace MSLAeroshell
                 status = MSL.Localization.Text.Get("#MSL_Aeroshell_UI_complete_parachute_deployed");
                 return;
             }
-            var ta = part.FindAttachNode("top");
-            if (ta == null || ta.attachedPart == null) { DisableGuidance(); status = MSL.Localization.Text.Get("#MSL_Aeroshell_UI_complete_heat_shield_separated"); return; }
+            var top = part.FindAttachNode("top");
+            if (top == null || top.attachedPart == null) { DisableGuidance(); status = MSL.Localization.Text.Get("#MSL_Aeroshell_UI_complete_heat_shield_separated"); return; }
             if (controlPart == null) { status = MSL.Localization.Text.Get("#MSL_Aeroshell_UI_no_descent_stage_RCS"); Unhook(); return; }
             if (controlRcs.Count == 0) { status = MSL.Localization.Text.Get("#MSL_Aeroshell_UI_no_RCS_module"); Unhook(); return; }
             // Keep every control RCS module enabled.
@@ -476,7 +476,7 @@ namespace MSLAeroshell
             if (hooked != vessel) { Unhook(); hooked = vessel; hooked.OnFlyByWire += Steer; }
             // Steering stays hooked below 10 m/s and holds the last wanted attitude.
             if (vessel.srfSpeed < 10) return;
-            Vector3 velocity = ((Vector3)vessel.srf_velocity).normalized, down = ((Vector3)(vessel.CoMD - vessel.mainBody.position)).normalized;
+            Vector3 velocity = ((Vector3)vessel.srf_velocity).normalized, up = ((Vector3)(vessel.CoMD - vessel.mainBody.position)).normalized;
             // DensityAtAltitude reads predictionBody, so the body must be set before this call.
             predictionBody = vessel.mainBody;
             // Dynamic pressure in Pa. For example, 0.01 kg/m³ at 5000 m/s gives 125 kPa.
@@ -490,23 +490,23 @@ namespace MSLAeroshell
                 // Adding g along the outward radial cancels gravity's pull in the velocity
                 // difference, leaving the aerodynamic acceleration.
                 Vector3 acceleration = (Vector3)(vessel.srf_velocity - previousVelocity) / TimeWarp.fixedDeltaTime
-                    + down * (float)gravity;
-                float surfaceAcceleration = -Vector3.Dot(acceleration, velocity);
+                    + up * (float)gravity;
+                float dragDeceleration = -Vector3.Dot(acceleration, velocity);
                 // Below 8 m/s² of drag deceleration the differenced velocity is too noisy to use.
-                if (surfaceAcceleration > 8)
+                if (dragDeceleration > 8)
                 {
                     // Cd = a·m/(q·A). For example, 20 m/s², 3000 kg, 5000 Pa and 15.904 m² give
                     // 0.755. Max(1, q) avoids division by zero. The result is limited to 0.6..3.5.
-                    float instantaneousBetaInverse = Mathf.Clamp((float)(surfaceAcceleration * vessel.GetTotalMass() * 1000d / (System.Math.Max(1, q) * referenceArea)),
+                    float instantaneousCd = Mathf.Clamp((float)(dragDeceleration * vessel.GetTotalMass() * 1000d / (System.Math.Max(1, q) * referenceArea)),
                         0.6f, 3.5f);
                     Vector3 lift = Vector3.ProjectOnPlane(acceleration, velocity);
                     // L/D is the lift acceleration across the velocity over the drag deceleration,
                     // limited to 0.04..0.6.
-                    float instantaneousLiftDrag = Mathf.Clamp(lift.magnitude / surfaceAcceleration, 0.04f, 0.6f);
+                    float instantaneousLiftDrag = Mathf.Clamp(lift.magnitude / dragDeceleration, 0.04f, 0.6f);
                     // The EMA weight is dt/2, a time constant of about 2 s. At a 0.02 s step each
                     // sample moves the estimate 1%.
                     float alpha = Mathf.Clamp01(TimeWarp.fixedDeltaTime / 2);
-                    estimatedCd = Mathf.Lerp(estimatedCd, instantaneousBetaInverse, alpha);
+                    estimatedCd = Mathf.Lerp(estimatedCd, instantaneousCd, alpha);
                     // Lift/drag samples are clamped before the EMA.
                     measuredLiftDrag = Mathf.Lerp(measuredLiftDrag, instantaneousLiftDrag, alpha);
                 }
@@ -514,10 +514,10 @@ namespace MSLAeroshell
             previousVelocity = vessel.srf_velocity;
             haveVelocity = true;
             // Lift-up reference direction and the velocity-plane normal.
-            Vector3 crossrange = Vector3.ProjectOnPlane(down, velocity).normalized;
-            Vector3 normal = Vector3.Cross(velocity, crossrange).normalized;
+            Vector3 liftUp = Vector3.ProjectOnPlane(up, velocity).normalized;
+            Vector3 normal = Vector3.Cross(velocity, liftUp).normalized;
             measuredAoA = Vector3.Angle(part.transform.up, velocity);
-            measuredBank = Vector3.SignedAngle(crossrange, Vector3.ProjectOnPlane(part.transform.TransformDirection(balanceAxis), velocity), velocity);
+            measuredBank = Vector3.SignedAngle(liftUp, Vector3.ProjectOnPlane(part.transform.TransformDirection(balanceAxis), velocity), velocity);
             // Cruise-mass auto-release: once the bank has held within 5 degrees
             // of the command with low body rates for 5 s, or below the
             // atmosphere top plus 150 km.
@@ -532,18 +532,18 @@ namespace MSLAeroshell
                 if (!settled) settledSince = -1; else if (settledSince < 0) settledSince = now;
                 // With a 50 km atmosphere the altitude trigger is 200 km. Deeper atmospheres cap
                 // at 125 km + 150 km.
-                double edl = System.Math.Min(125000, vessel.mainBody.atmosphereDepth);
-                if ((settledSince >= 0 && now - settledSince >= 5) || vessel.altitude < edl + 150000)
+                double atmosphereTop = System.Math.Min(125000, vessel.mainBody.atmosphereDepth);
+                if ((settledSince >= 0 && now - settledSince >= 5) || vessel.altitude < atmosphereTop + 150000)
                 { JettisonCruiseMasses(); settledSince = -1; }
             }
             Vector3d target = vessel.mainBody.GetWorldSurfacePosition(targetLatitude, targetLongitude, 0);
             Vector3 targetDirection = (Vector3)(target - vessel.mainBody.position).normalized;
-            double greatCircle = vessel.mainBody.Radius * System.Math.Acos(System.Math.Max(-1, System.Math.Min(1, Vector3.Dot(down, targetDirection))));
+            double greatCircle = vessel.mainBody.Radius * System.Math.Acos(System.Math.Max(-1, System.Math.Min(1, Vector3.Dot(up, targetDirection))));
             rangeKm = (float)(greatCircle / 1000);
             // Tangent-plane error, independent of vehicle bank.
-            Vector3 targetTangent = Vector3.ProjectOnPlane(targetDirection, down).normalized;
-            Vector3 velocityDirection = Vector3.ProjectOnPlane(velocity, down).normalized;
-            float headingError = Vector3.SignedAngle(velocityDirection, targetTangent, down);
+            Vector3 targetTangent = Vector3.ProjectOnPlane(targetDirection, up).normalized;
+            Vector3 velocityDirection = Vector3.ProjectOnPlane(velocity, up).normalized;
+            float headingError = Vector3.SignedAngle(velocityDirection, targetTangent, up);
             // Signed distance to the side of the velocity plane. It is the full great-circle
             // distance scaled by the target's offset along the plane normal.
             double crossrangeError = greatCircle * Vector3.Dot(targetTangent, normal);
@@ -582,9 +582,9 @@ namespace MSLAeroshell
             }
 
             // Hold at least the minimum bank while the crossrange error grows.
-            bool undershoot = System.Math.Abs(crossrangeError) > System.Math.Abs(previousCrossrange);
+            bool crossrangeGrowing = System.Math.Abs(crossrangeError) > System.Math.Abs(previousCrossrange);
             previousCrossrange = crossrangeError;
-            float longitudeBank = bankSign * (undershoot ? Mathf.Max(bankMagnitude, (float)minimumBankGrowing) : bankMagnitude);
+            float longitudeBank = bankSign * (crossrangeGrowing ? Mathf.Max(bankMagnitude, minimumBankGrowing) : bankMagnitude);
             status = MSL.Localization.Text.Get("#MSL_Aeroshell_UI_range_control_RCS");
             // Range control starts once drag deceleration reaches the threshold.
             if (!rangeControl)
@@ -616,7 +616,7 @@ namespace MSLAeroshell
             // Trim angle of attack applies only while entry masses are aboard and the cruise
             // masses are gone. Otherwise the nose points along the velocity.
             float aoa = entryMasses > 0 && Count("MSL.CBMD") == 0 ? trimAoA : 0f;
-            Vector3 bank = Quaternion.AngleAxis(bankCommand, velocity) * crossrange;
+            Vector3 bank = Quaternion.AngleAxis(bankCommand, velocity) * liftUp;
             // The part's up axis is tilted off the velocity by aoa, away from the bank direction.
             Vector3 wantedForward = velocity * Mathf.Cos(aoa * Mathf.Deg2Rad) - bank * Mathf.Sin(aoa * Mathf.Deg2Rad);
             // The smallest rotation carrying the current up axis onto wantedForward. Roll about
@@ -650,7 +650,7 @@ namespace MSLAeroshell
             float angle; Vector3 axis; error.ToAngleAxis(out angle, out axis);
             if (angle > 180) angle -= 360; if (float.IsNaN(axis.x)) axis = Vector3.zero;
             // Body rates are converted to deg/s to match the degree-scaled desired rotation.
-            Vector3 zyx = part.Rigidbody.angularVelocity * Mathf.Rad2Deg; Vector3 desired = axis * angle;
+            Vector3 bodyRate = part.Rigidbody.angularVelocity * Mathf.Rad2Deg; Vector3 desired = axis * angle;
             bool aero = vessel.dynamicPressurekPa > aeroControlQ;
             // Above aeroControlQ steer only about the spin axis and damp the
             // other body rates outside a deadband.
@@ -658,12 +658,12 @@ namespace MSLAeroshell
             Vector3 aeroDamping = Vector3.zero;
             if (aero)
             {
-                Vector3 roll = Vector3.ProjectOnPlane(zyx, spin);
+                Vector3 offAxisRate = Vector3.ProjectOnPlane(bodyRate, spin);
                 // Damping opposes only the rate above the deadband. A 4°/s off-axis rate with a
                 // 1.5 deadband is damped by 2.5°/s.
-                if (roll.magnitude > dampRateDeadband) aeroDamping = -roll * (1 - dampRateDeadband / roll.magnitude);
+                if (offAxisRate.magnitude > dampRateDeadband) aeroDamping = -offAxisRate * (1 - dampRateDeadband / offAxisRate.magnitude);
                 desired = spin * Vector3.Dot(desired, spin);
-                zyx = spin * Vector3.Dot(zyx, spin);
+                bodyRate = spin * Vector3.Dot(bodyRate, spin);
             }
             angle = desired.magnitude; axis = angle > 1e-4f ? desired / angle : Vector3.zero;
             // Under time warp above the atmosphere it returns without writing pitch, roll or yaw.
@@ -671,13 +671,13 @@ namespace MSLAeroshell
             // Hysteresis: steering starts at attitudeDeadband and stops only below attitudeSettle.
             if (angle >= attitudeDeadband) steeringActive = true;
             else if (angle < attitudeSettle) steeringActive = false;
-            if (!steeringActive && zyx.magnitude < rateDeadband && aeroDamping == Vector3.zero) { commandMagnitude = 0; return; }
+            if (!steeringActive && bodyRate.magnitude < rateDeadband && aeroDamping == Vector3.zero) { commandMagnitude = 0; return; }
             // Braking-limited rate sqrt(2αθ) with 20% margin. For θ = 20° and α = 1 this is
             // 5.06°/s, below 0.7θ = 14 and maxBodyRate.
-            float speed = Mathf.Sqrt(2 * rcsAngularAccel * angle) * 0.8f; // braking-limited rate with margin
-            Vector3 commanded = !steeringActive ? Vector3.zero : axis * Mathf.Min(maxBodyRate, Mathf.Min(angle * 0.7f, speed));
+            float brakingRate = Mathf.Sqrt(2 * rcsAngularAccel * angle) * 0.8f; // braking-limited rate with margin
+            Vector3 commanded = !steeringActive ? Vector3.zero : axis * Mathf.Min(maxBodyRate, Mathf.Min(angle * 0.7f, brakingRate));
             // Command the rate error so RCS also damps the body rates.
-            Vector3 commandedRate = commanded - zyx + aeroDamping;
+            Vector3 commandedRate = commanded - bodyRate + aeroDamping;
             // Rate errors inside the deadband are dropped, leaving only aero damping, to avoid
             // valve chatter.
             if (commandedRate.magnitude < rateDeadband) commandedRate = aeroDamping;
