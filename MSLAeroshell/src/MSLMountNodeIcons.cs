@@ -112,7 +112,7 @@ namespace MSLAeroshell
                 return false;
 
             AttachNode target = null;
-            float bestSqr = StackRedirect * stage.rescaleFactor;
+            float bestDist = StackRedirect * stage.rescaleFactor;
 
             foreach (AttachNode n in stage.attachNodes)
             {
@@ -125,12 +125,12 @@ namespace MSLAeroshell
                 if (Vector3.Dot(n.orientation.normalized, node.orientation.normalized) < 0.99f)
                     continue;
 
-                float sqr = (n.position - node.position).magnitude;
+                float dist = (n.position - node.position).magnitude;
 
-                if (sqr < bestSqr)
+                if (dist < bestDist)
                 {
                     target = n;
-                    bestSqr = sqr;
+                    bestDist = dist;
                 }
             }
 
@@ -197,10 +197,9 @@ namespace MSLAeroshell
 
                     for (int i = 0; i < pairs.Length; i++)
                     {
-                        string pair = pairs[i];
                         // Only the id before ':' is used here; the rotation is read by the mount
                         // module.
-                        string id = pair.Split(':')[0].Trim();
+                        string id = pairs[i].Split(':')[0].Trim();
 
                         if (id == "") continue;
 
@@ -330,7 +329,7 @@ namespace MSLAeroshell
 
             Vector3 w = World(r.part, r.node);
             // 3 cm, squared to compare with sqrMagnitude.
-            float eps = 0.03f * 0.03f;
+            float eps = NodeShare * NodeShare;
 
             foreach (Vector3 t in taken)
             {

@@ -210,7 +210,7 @@ namespace MSLAeroshell
         AttachNode FreeMountAt(Part p, AttachNode on)
         {
             AttachNode best = null;
-            float bestSqr = StackRedirect * p.rescaleFactor;
+            float bestDist = StackRedirect * p.rescaleFactor;
 
             foreach (string id in Table.Keys)
             {
@@ -220,12 +220,12 @@ namespace MSLAeroshell
                 if (n == null || n == on || (n.attachedPart != null && n.attachedPart != part))
                     continue;
 
-                float sqr = (n.position - on.position).magnitude;
+                float dist = (n.position - on.position).magnitude;
 
-                if (sqr < bestSqr)
+                if (dist < bestDist)
                 {
                     best = n;
-                    bestSqr = sqr;
+                    bestDist = dist;
                 }
             }
 

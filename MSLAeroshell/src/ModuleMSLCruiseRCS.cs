@@ -60,9 +60,8 @@ namespace MSLAeroshell {
             // Static flag: the status is logged once for all instances, not per part.
             if (!reflectionLogged) {
                 reflectionLogged = true;
-                bool ready = ReflectionOk;
                 Debug.Log("[MSL] ModuleMSLCruiseRCS: balanced REA allocation " +
-                    (ready ? "ready" : "MISSING ModuleRCS members, stock allocation used"));
+                    (ReflectionOk ? "ready" : "MISSING ModuleRCS members, stock allocation used"));
             }
         }
 

@@ -65,12 +65,12 @@ namespace MSLAeroshell
 			FindChute();
 			guidance = part.FindModuleImplementing<ModuleMSLEntryGuidance>();
 			// Put the payload decoupler's controls into the EDL group.
-			ModuleDecouple deploy = Decoupler(part, payloadNode);
-			if (deploy != null && deploy.Events["Decouple"] != null)
+			ModuleDecouple decoupler = Decoupler(part, payloadNode);
+			if (decoupler != null && decoupler.Events["Decouple"] != null)
 			{
-				deploy.Events["Decouple"].group = new BasePAWGroup(Group, Text(GroupName), false);
-				if (deploy.Fields["ejectionForcePercent"] != null)
-					deploy.Fields["ejectionForcePercent"].group = new BasePAWGroup(Group, Text(GroupName), false);
+				decoupler.Events["Decouple"].group = new BasePAWGroup(Group, Text(GroupName), false);
+				if (decoupler.Fields["ejectionForcePercent"] != null)
+					decoupler.Fields["ejectionForcePercent"].group = new BasePAWGroup(Group, Text(GroupName), false);
 			}
 			BuildWaitTexts();
 			status = autoEDL ? waitMortar : Text("#MSL_Aeroshell_UI_off");
@@ -157,11 +157,11 @@ namespace MSLAeroshell
 			// At most 64 queued parts are examined, which bounds the search on large payloads.
 			for (int i = 0; i < queue.Count && i < 64; i++)
 			{
-				PartModule It = MSL.Modules.Named(queue[i], poweredDescentModule);
-				if (It != null)
+				PartModule module = MSL.Modules.Named(queue[i], poweredDescentModule);
+				if (module != null)
 				{
 					stage = queue[i];
-					return It;
+					return module;
 				}
 				queue.AddRange(queue[i].children);
 			}

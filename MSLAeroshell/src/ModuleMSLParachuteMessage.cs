@@ -239,10 +239,10 @@ namespace MSLAeroshell
                     {
                         int a = tri[i], b = tri[i + 1], c = tri[i + 2];
                         // Column from the mean U: a mean of 0.45 with 16 columns is column 7.
-                        int p = (int)(((o[a].x + o[b].x + o[c].x) / 3f) * columns);
-                        bool band = p == bandWhite || p == bandOrange;
-                        bool disk = p == diskWhite || p == diskOrange
-                                 || p == splitOrangeWhite || p == splitWhiteOrange;
+                        int column = (int)(((o[a].x + o[b].x + o[c].x) / 3f) * columns);
+                        bool band = column == bandWhite || column == bandOrange;
+                        bool disk = column == diskWhite || column == diskOrange
+                                 || column == splitOrangeWhite || column == splitWhiteOrange;
                         if (!band && !disk) continue;
                         float px = (v[a].x + v[b].x + v[c].x) / 3f;
                         float py = (v[a].y + v[b].y + v[c].y) / 3f;
@@ -265,8 +265,8 @@ namespace MSLAeroshell
                             if (below < 0 && above < 0) continue;
                             // A side outside the disk keeps the colour the triangle's current
                             // column already shows on that side.
-                            if (below < 0) below = (p == diskOrange || p == splitOrangeWhite) ? 1 : 0;
-                            if (above < 0) above = (p == diskOrange || p == splitWhiteOrange) ? 1 : 0;
+                            if (below < 0) below = (column == diskOrange || column == splitOrangeWhite) ? 1 : 0;
+                            if (above < 0) above = (column == diskOrange || column == splitWhiteOrange) ? 1 : 0;
                             col = DiskColumn(below, above);
                         }
                         else
@@ -277,7 +277,7 @@ namespace MSLAeroshell
                         }
                         // Moves U by whole columns and keeps the offset inside the column: column
                         // 7 to 9 adds 2/16 = 0.125.
-                        float delta = (col - p) / (float)columns;
+                        float delta = (col - column) / (float)columns;
                         uv[a].x = o[a].x + delta;
                         uv[b].x = o[b].x + delta;
                         uv[c].x = o[c].x + delta;

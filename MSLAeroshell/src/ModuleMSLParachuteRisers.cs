@@ -110,8 +110,8 @@ namespace MSLAeroshell
         void Daylight()
         {
             if (canopyMaterials == null || Planetarium.fetch == null || vessel == null) return;
-            Vector3d flag = transform.position - vessel.mainBody.position;
-            Vector3d up = flag.normalized;
+            Vector3d radial = transform.position - vessel.mainBody.position;
+            Vector3d up = radial.normalized;
             Vector3d sun = (Planetarium.fetch.Sun.position - transform.position).normalized;
             // The sun's elevation cosine maps 0.1 to full emission, -0.05 to none, and 0.025 to
             // half.

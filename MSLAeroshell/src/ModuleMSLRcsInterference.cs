@@ -115,7 +115,7 @@ namespace MSLAeroshell
             float eta = (float)(q / (q + qHalf));
             // At Mach 18 with the default gain of 0.15 and eta 0.75, this adds 0.1125 of the jets'
             // torque along its own direction.
-            Vector3 dV = applied * (gainMach.Evaluate(M) * eta);
+            Vector3 torque = applied * (gainMach.Evaluate(M) * eta);
             // Coupling torque about the axis normal to the part axis and the flow.
             Vector3 axis = part.transform.up;
             Vector3 flow = -(Vector3)vessel.srf_velocity.normalized;
@@ -123,9 +123,9 @@ namespace MSLAeroshell
             // Flow along the part axis leaves no side axis; skipping it avoids normalising a zero
             // vector.
             if (side.sqrMagnitude > 1e-6f)
-                dV += side.normalized * (authority * couplingMach.Evaluate(M) * eta);
-            part.Rigidbody.AddTorque(dV, ForceMode.Force);
-            torqueKNm = dV.magnitude;
+                torque += side.normalized * (authority * couplingMach.Evaluate(M) * eta);
+            part.Rigidbody.AddTorque(torque, ForceMode.Force);
+            torqueKNm = torque.magnitude;
             // Ratio of the added torque to the jets' own torque.
             ratio = torqueKNm / authority;
             status = Localizer.Format("#MSL_Aeroshell_UI_active_M_1", M.ToString("F1"));
