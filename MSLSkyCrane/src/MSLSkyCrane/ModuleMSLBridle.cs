@@ -342,16 +342,16 @@ namespace MSLSkyCrane
             {
                 if (rover != null)
                     umbLoose = rover.transform.TransformPoint(roverUmbilical);
-                float m = (umbLoose - start).magnitude;
+                float span = (umbLoose - start).magnitude;
                 // Reeling starts when the rover is gone, when the cable runs taut, or after 1.5 s
                 // at most.
-                if (rover == null || m >= natural || Time.time - umbPhaseTime > 1.5f)
+                if (rover == null || span >= natural || Time.time - umbPhaseTime > 1.5f)
                 {
                     umbPhase = 3;
                     umbPhaseTime = Time.time;
                 }
                 // The length passed is never below the span, which keeps k at 1 or more.
-                DrawUmbilical(start, umbLoose, Mathf.Max(natural, m));
+                DrawUmbilical(start, umbLoose, Mathf.Max(natural, span));
                 return;
             }
             // phase 3: reel it back in over 0.8 s, easing in and out
@@ -411,7 +411,7 @@ namespace MSLSkyCrane
         private void HoldTwist()
         {
             var rb = rover.rb;
-            var sbRb = part.rb;
+            var craneRb = part.rb;
             // the line from the rover's centre of mass up to the exit
             var d = exit.position - rb.worldCenterOfMass;
             // The twist is skipped when the rover's centre of mass is at the exit, and also when
@@ -425,14 +425,14 @@ namespace MSLSkyCrane
             if (a.sqrMagnitude < 1e-4f || b.sqrMagnitude < 1e-4f) return;
             float twist = Vector3.SignedAngle(b, a, d) * Mathf.Deg2Rad;
             // Only the spin about the line relative to the crane is damped.
-            float rate = Vector3.Dot(rb.angularVelocity - sbRb.angularVelocity, d);
+            float rate = Vector3.Dot(rb.angularVelocity - craneRb.angularVelocity, d);
             // a damped spring on the twist, scaled by the rover's inertia about the line,
             // applied equally and oppositely to both bodies
             var local = Quaternion.Inverse(rb.rotation * rb.inertiaTensorRotation) * d;
-            var i = rb.inertiaTensor;
+            var moments = rb.inertiaTensor;
             // The inertia about d comes from the principal moments, sum of d_i^2 * I_i, with d
             // expressed in the principal frame.
-            float inertia = local.x * local.x * i.x + local.y * local.y * i.y + local.z * local.z * i.z;
+            float inertia = local.x * local.x * moments.x + local.y * local.y * moments.y + local.z * local.z * moments.z;
             float w = Mathf.PI * 2f / twistPeriod;
             // This is a spring-damper with natural frequency w and damping ratio twistDamping. A
             // period of 4 s gives w of about 1.57 rad/s. A twist of 0.1 rad at rest gives a torque
@@ -441,7 +441,7 @@ namespace MSLSkyCrane
             rb.AddTorque(torque, ForceMode.Force);
             // Applying the opposite torque to the crane leaves the total angular momentum of the
             // pair unchanged.
-            sbRb.AddTorque(-torque, ForceMode.Force);
+            craneRb.AddTorque(-torque, ForceMode.Force);
         }
 
         // redraw the lines every frame

@@ -184,17 +184,16 @@ namespace MSLSkyCrane
         {
             Vector3 cm = vessel.CoM;
             // Reuses the unitArms buffer, so the next call overwrites the returned array.
-            var arms = unitArms;
             for (int i = 0; i < n; i++)
             {
                 Transform t = nozzles[i];
                 // Torque per unit of thrust pushing along -forward. A missing nozzle gets a zero
                 // arm and adds no torque.
-                arms[i] = t != null
+                unitArms[i] = t != null
                     ? Vector3.Cross(t.position - cm, -t.forward)
                     : Vector3.zero;
             }
-            return arms;
+            return unitArms;
         }
 
         public void FixedUpdate()
@@ -240,15 +239,15 @@ namespace MSLSkyCrane
             overrideCommand = null;
             // Pitch, roll and yaw map to the reference transform's x, y and z. Rotating into world
             // space matches the world-space arms and keeps the magnitude.
-            Vector3 pitch = reference.rotation * -cmd;
+            Vector3 worldCmd = reference.rotation * -cmd;
             var crossVecs = UnitArms();
             for (int i = 0; i < n; i++)
                 mixer.SetArm(i, crossVecs[i].x, crossVecs[i].y, crossVecs[i].z);
-            mixer.Mix(pitch.x, pitch.y, pitch.z, pitch.magnitude,
+            mixer.Mix(worldCmd.x, worldCmd.y, worldCmd.z, worldCmd.magnitude,
                       authority, maxSplit);
             // Example: maxSplit 0.85, command magnitude 0.5, authority 1 gives 0.425.
             splitDisplay = (float)(maxSplit *
-                Math.Min(1d, (double)pitch.magnitude) * authority);
+                Math.Min(1d, (double)worldCmd.magnitude) * authority);
             if (singlePart)
             {
                 for (int i = 0; i < n; i++)
@@ -257,7 +256,7 @@ namespace MSLSkyCrane
             }
             float t = overrideThrottle == null
                 ? vessel.ctrlState.mainThrottle
-                : Mathf.Clamp01((float)overrideThrottle.Value);
+                : Mathf.Clamp01(overrideThrottle.Value);
             // No engine can go past full throttle, so scale the whole
             // cluster down together when the highest-weighted one would.
             float hot = 0;

@@ -378,13 +378,12 @@ namespace MSLSkyCrane
             Vector3 accCmd = up * (float)accZ + accH;
             // The thrust axis turns at most axisSlewRate degrees per second toward the command.
             dirSlew = Vector3.RotateTowards(dirSlew, accCmd.normalized, axisSlewRate * Mathf.Deg2Rad * dt0, 0).normalized;
-            Vector3 dir = dirSlew;
 
             // Throttle: the demand over the axial projection of the cluster.
             float axialF = AxialFactor();
             float maxThr = MaxThrust() * axialF;
             float minThr = MinThrust() * axialF;
-            float cos = Vector3.Dot(dir, part.transform.up);
+            float cos = Vector3.Dot(dirSlew, part.transform.up);
             // Thrust along a tilted axis is divided by the cosine, floored at 0.5, so at most
             // doubled.
             double need = mass * accCmd.magnitude / Math.Max(0.001, cos > 0.5f ? cos : 0.5f);
@@ -398,7 +397,7 @@ namespace MSLSkyCrane
             Vector3 fwd = part.transform.up;
             Vector3 rates = part.Rigidbody != null ? part.Rigidbody.angularVelocity : Vector3.zero;
             // Rotation axis scaled by the sine of the pointing error.
-            Vector3 err = Vector3.Cross(fwd, dir);
+            Vector3 err = Vector3.Cross(fwd, dirSlew);
             attInt += err * dt;
             // The attitude integral is limited to 0.4.
             if (attInt.magnitude > 0.4f) attInt = attInt.normalized * 0.4f;
