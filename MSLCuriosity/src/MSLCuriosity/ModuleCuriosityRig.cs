@@ -227,8 +227,8 @@ public class ModuleCuriosityRig : PartModule
     string drilledBiome;
     static readonly string[] armOpEvents = { "ArmUnstow", "ArmStow", "ArmMahli", "ArmApxs", "ArmDrt", "DrillSample" };
     static readonly Vector3 turretCore = new Vector3(0f, 0.155f, 0f);
-    static readonly Vector3[] turretTools = { U(0f, -0.25f, 0.149f), U(0.192f, 0.159f, 0.174f), U(-0.207f, 0.125f, 0.178f),
-                                              U(-0.272f, -0.098f, 0.192f), U(0.268f, -0.09f, 0.145f) };
+    static readonly Vector3[] turretTools = { SwapYZ(0f, -0.25f, 0.149f), SwapYZ(0.192f, 0.159f, 0.174f), SwapYZ(-0.207f, 0.125f, 0.178f),
+                                              SwapYZ(-0.272f, -0.098f, 0.192f), SwapYZ(0.268f, -0.09f, 0.145f) };
 
     // ---------------- Building the mechanism ----------------
     static readonly Dictionary<string, string> sliders = new Dictionary<string, string>
@@ -813,7 +813,7 @@ public class ModuleCuriosityRig : PartModule
             suspSamples++;
         }
         Differential();
-        UpdateDrill();
+        UpdateSampleInfo();
         RaiseMast();
         ArmOps();
 
@@ -975,7 +975,7 @@ public class ModuleCuriosityRig : PartModule
         drillBit.localRotation = drillBitRest * Quaternion.AngleAxis(drillAngle, Vector3.forward);
     }
 
-    void UpdateDrill()
+    void UpdateSampleInfo()
     {
         sampleInfo = sampleBiome == "" ? Text.Get("#MSL_Curiosity_UI_sample_none") : sampleBiome + (HasSample ? "" : " (" + sampleBody + ")");
     }
@@ -1494,6 +1494,6 @@ public class ModuleCuriosityRig : PartModule
     }
 
     // Turret tool offsets are given with y and z swapped.
-    static Vector3 U(float x, float y, float z) { return new Vector3(x, z, y); }
+    static Vector3 SwapYZ(float x, float y, float z) { return new Vector3(x, z, y); }
 }
 }
