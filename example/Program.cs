@@ -194,7 +194,7 @@ public static class Host
                 case "actionGroup": v.ActionGroups.SetGroup((KSPActionGroup)Enum.Parse(typeof(KSPActionGroup), w[0]), w[1] == "true"); break;
                 case "ut": Planetarium.SetUniversalTime(D(value)); break;
                 case "warp": TimeWarp.Set(float.Parse(w[0], C), w.Length > 1 ? (TimeWarp.Modes)Enum.Parse(typeof(TimeWarp.Modes), w[1]) : TimeWarp.Modes.HIGH); break;
-                case "sun": Planetarium.fetch.Sun.position = (Vector3d)V(value); break;
+                case "sun": Planetarium.fetch.Sun.position = V(value); break;
                 case "select": EditorLogic.SelectedPart = FindPart(value); break;
                 case "hover": Mouse.HoveredPart = FindPart(value); break;
                 case "mouseRay":

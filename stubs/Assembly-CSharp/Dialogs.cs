@@ -49,9 +49,7 @@ public class PopupDialog : MonoBehaviour
 
     public static PopupDialog SpawnPopupDialog(Vector2 anchorMin, Vector2 anchorMax, string dialogName, string title, string message, string buttonMessage, bool persistAcrossScenes, UISkinDef skin, bool isModal = true, string titleExtra = "")
     {
-        PopupDialog p = null;
-        p = SpawnPopupDialog(anchorMin, anchorMax, new MultiOptionDialog(dialogName, message, title, skin, 300f, new DialogGUIButton(buttonMessage, () => { }, true)), persistAcrossScenes, skin, isModal, titleExtra);
-        return p;
+        return SpawnPopupDialog(anchorMin, anchorMax, new MultiOptionDialog(dialogName, message, title, skin, 300f, new DialogGUIButton(buttonMessage, () => { }, true)), persistAcrossScenes, skin, isModal, titleExtra);
     }
     public static PopupDialog SpawnPopupDialog(Vector2 anchorMin, Vector2 anchorMax, MultiOptionDialog dialog, bool persistAcrossScenes, UISkinDef skin, bool isModal = true, string titleExtra = "")
     {

@@ -230,13 +230,12 @@ public class Part : MonoBehaviour
         parent = null;
         FixedJoint joint = GetComponent<FixedJoint>();
         if (joint != null) DestroyImmediate(joint);
-        Vessel old = vessel;
-        Vessel.Split(old, this);
+        Vessel.Split(vessel, this);
     }
 
     internal static Part Create(AvailablePart info)
     {
-        GameObject g = (GameObject)UnityEngine.Object.Instantiate(info.partPrefab.gameObject, Vector3.zero, Quaternion.identity);
+        GameObject g = UnityEngine.Object.Instantiate(info.partPrefab.gameObject, Vector3.zero, Quaternion.identity);
         g.SetActive(true);
         Part p = g.GetComponent<Part>();
         p.flightID = ++lastFlightID;
