@@ -5,7 +5,7 @@ using MSLAeroshell;
 using UnityEngine;
 using Xunit;
 
-// J23-J31: the component mount and the add-ons of the aeroshell DLL, in the editor, in flight and at load.
+// The component mount and the add-ons of the aeroshell DLL, in the editor, in flight and at load.
 public class AddOns : IDisposable
 {
     // A config for one launch only (a home world, a forced scale, a bad share line), gone after the test.

@@ -4,7 +4,7 @@ using MSLAeroshell;
 using UnityEngine;
 using Xunit;
 
-// J12-J17: entry, the EDL sequence and the parachute, on the entry stack of Ships/VAB/MSL_Entry.craft.
+// Entry, the EDL sequence and the parachute, on the entry stack of Ships/VAB/MSL_Entry.craft.
 public class Entry
 {
     // Above the atmosphere, then in the air at the mortar's speed and Mach, descending.

@@ -4,7 +4,7 @@ using MSLCuriosity;
 using UnityEngine;
 using Xunit;
 
-// J01-J06: the rover's modules in flight and in the editor.
+// The rover's modules in flight and in the editor.
 public class Rover
 {
     // A small body keeps its surface exact in single floats. The rover stands at its pole, its wheels on the

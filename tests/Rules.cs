@@ -6,7 +6,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The rules under the jobs that need no game around them.
+// The rules that need no game around them.
 public class Rules
 {
     [Fact]

@@ -4,7 +4,7 @@ using MSLAeroshell;
 using UnityEngine;
 using Xunit;
 
-// J18-J22: the shell, its drag, the thrusters and the separation springs, on the entry stack.
+// The shell, its drag, the thrusters and the separation springs, on the entry stack.
 public class Shell
 {
     [Fact]

@@ -4,7 +4,7 @@ using MSLSkyCrane;
 using UnityEngine;
 using Xunit;
 
-// J08-J11: the descent stage in flight (Ships/VAB/SkyCrane.craft: four landing engines, two MSL.SC.RCS and the
+// The descent stage in flight (Ships/VAB/SkyCrane.craft: four landing engines, two MSL.SC.RCS and the
 // test rover on the bottom node) and its engine mounts in the editor.
 public class SkyCrane
 {

@@ -2,7 +2,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-// J32: the status window in flight, on the entry vessel.
+// The status window in flight, on the entry vessel.
 public class Window
 {
     const string Entry = @"scene = FLIGHT
