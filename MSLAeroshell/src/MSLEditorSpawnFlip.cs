@@ -16,14 +16,14 @@ namespace MSLAeroshell {
         private static readonly Quaternion Flip = Quaternion.AngleAxis(180, Vector3.right);
         void Start() { GameEvents.onEditorPartEvent.Add(PartEvent); }
         void OnDestroy() { GameEvents.onEditorPartEvent.Remove(PartEvent); }
-        private static bool Flipped(Part p) {
+        private static bool ShouldFlip(Part p) {
             return p != null && p.partInfo != null &&
                 Names.Contains(p.partInfo.name);
         }
         private void PartEvent(ConstructionEventType type, Part p) {
             // Only newly created parts with these names and no children are flipped. A part
             // created with children attached keeps its rotation.
-            if (type != ConstructionEventType.PartCreated || !Flipped(p) ||
+            if (type != ConstructionEventType.PartCreated || !ShouldFlip(p) ||
                 p.children.Count > 0) return;
             EditorLogic e = EditorLogic.fetch;
             if (e == null) return;
